@@ -1,0 +1,4 @@
+namespace Hivekeeper.Modules {
+    // A bee's role.
+    public enum BeeType { Worker, Nurse, Guard }
+}
