@@ -3,7 +3,7 @@
  * resolves the clone's body and kills the clone once its hive has been missing for a while. It
  * keeps the AI's leader on the living owner and skips everything else while the bee is ridden.
  * Otherwise it moves the clone's anchor between hive and owner, teleports the bee when stuck, and
- * either hands off to UpdateSupport for non-normal types or runs the throttled enemy search. The
+ * either hands off to UpdateSupport for non-Worker types or runs the throttled enemy search. The
  * static fields are tuning values shared by all bees, and spreadCounter gives each new clone its
  * own offset slot.
  */
@@ -148,9 +148,9 @@ namespace Hivekeeper.Modules
             UpdateAnchor(ownerBody, hivePosition, leash);
             CheckStuck(body);
 
-            // Non-normal bees never run the enemy search. Their zone is the leash plus
+            // Non-Worker bees never run the enemy search. Their zone is the leash plus
             // targetZoneMargin, for example 15 + 10 = 25 m.
-            if (type != BeeType.Normal) { UpdateSupport(type, body, hivePosition, leash + targetZoneMargin); return; }
+            if (type != BeeType.Worker) { UpdateSupport(type, body, hivePosition, leash + targetZoneMargin); return; }
 
             targetTimer -= Time.fixedDeltaTime;
             // The search runs every targetSearchInterval seconds rather than every tick.

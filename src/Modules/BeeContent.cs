@@ -348,8 +348,8 @@ namespace Hivekeeper.Modules
                 {
                     string trimmed = name.Trim();
                     if (trimmed.Length == 0) continue;
-                    ItemIndex index = ItemCatalog.FindItemIndex(trimmed);
-                    if (index != ItemIndex.None) excludedItems.Add(index);
+                    ItemIndex named = ItemCatalog.FindItemIndex(trimmed);
+                    if (named != ItemIndex.None) excludedItems.Add(named);
                     else HivekeeperPlugin.Log.LogWarning("Config 'Items bees never copy': no item named '" + trimmed + "'");
                 }
             }

@@ -6,7 +6,6 @@
  * arms a burst of short-interval hatches. MoveBeesTo hands bees, timer and focus to a replacement
  * hive and retires this one. Destroying a hive kills the bees it still holds.
  */
-using R2API.Networking.Interfaces;
 using RoR2;
 using System;
 using System.Collections.Generic;

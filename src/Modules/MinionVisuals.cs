@@ -86,7 +86,7 @@ namespace Hivekeeper.Modules
         
         /// <summary>
         /// Compares body indices once they are known. Before that it falls back to the bee
-        /// component, and every bee type other than Damage counts as support.
+        /// component, and every bee type other than Worker counts as support.
         /// </summary>
         private static bool IsSupportBee(CharacterBody body)
         {
@@ -94,7 +94,7 @@ namespace Hivekeeper.Modules
                 return body.bodyIndex == MinionStats.beeIndex1 || body.bodyIndex == MinionStats.beeIndex2;
 
             BeeContent.HiveBee bee = body.GetComponent<BeeContent.HiveBee>();
-            return bee && bee.type != BeeContent.BeeType.Damage;
+            return bee && bee.type != BeeType.Worker;
         }
 
         private static void IcicleAuraController_OnIciclesActivated(On.RoR2.IcicleAuraController.orig_OnIciclesActivated orig, RoR2.IcicleAuraController self)

@@ -280,11 +280,11 @@ namespace Hivekeeper.Modules
             // siteTicks is indexed by PerfSite values; the sites not grouped here are summed into
             // rest.
             var t = Perf.siteTicks;
-            var legs = t[(int)PerfSite.GroundedLegs];
-            var bees = t[(int)PerfSite.Fly] + t[(int)PerfSite.Kill];
-            var hive = t[(int)PerfSite.Pulse];
-            var honey = t[(int)PerfSite.HiveHoney] + t[(int)PerfSite.Excursion]
-                + t[(int)PerfSite.Roost] + t[(int)PerfSite.Garden];
+            var legs = t[(int)PerfSite.Legs];
+            var bees = t[(int)PerfSite.BeeBrain] + t[(int)PerfSite.MinionRefresh];
+            var hive = t[(int)PerfSite.Hive];
+            var honey = t[(int)PerfSite.QueenAttack] + t[(int)PerfSite.Aura]
+                + t[(int)PerfSite.FollowOwner] + t[(int)PerfSite.PingTargeter];
             var whole = 0L;
             for (var i = 0; i < t.Length; i++) whole += t[i];
             // The remaining sites, clamped at 0.

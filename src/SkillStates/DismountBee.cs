@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using RoR2;
 using EntityStates;
-using EntityStates.Drone.DroneWeapon;
 using RoR2.Skills;
 
 

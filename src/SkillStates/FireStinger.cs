@@ -69,7 +69,7 @@ namespace Hivekeeper.SkillStates
                     procCoefficient = procCoefficient,
                     force = force,
                     isCrit = RollCrit(),
-                    damageType = DamageType.Generic,
+                    damageType = DamageType.Generic | DamageSource.Primary,
                     falloffModel = BulletAttack.FalloffModel.DefaultBullet,
                     maxDistance = range,
                     radius = bulletRadius,

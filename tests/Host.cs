@@ -1,0 +1,66 @@
+// Test helper: the stand-in game with the plug-in loaded as the loader loads it, once per test run,
+// and a fresh, isolated game for tests that need their own start.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using Hivekeeper;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public static class Host
+{
+    public static readonly List<string> log = new List<string>();
+    public static HivekeeperPlugin plugin;
+    public static string gameFolder;
+    static string PluginPath => typeof(HivekeeperPlugin).Assembly.Location;
+
+    /// <summary>Boots the game and loads the plug-in from Hivekeeper.dll on the first call.</summary>
+    public static HivekeeperPlugin Load()
+    {
+        if (plugin) return plugin;
+        ManualLogSource.LineWritten += line => { lock (log) log.Add(line); };
+        gameFolder = NewGameFolder();
+        Game.Boot();
+        plugin = (HivekeeperPlugin)Chainloader.LoadPlugin(PluginPath, gameFolder);
+        Game.ContentLoaded();
+        return plugin;
+    }
+
+    public static string NewGameFolder()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "hivekeeper-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    /// <summary>
+    /// A second game in its own load context, with its own copy of every static: boots, lets the
+    /// test change the game before the load, loads the plug-in and returns that context's
+    /// HivekeeperPlugin type and the log it wrote.
+    /// </summary>
+    public static (Type plugin, List<string> log) LoadIsolated(string gameFolder, Action<Assembly> beforeLoad = null)
+    {
+        var context = new Isolated(Path.GetDirectoryName(PluginPath));
+        Assembly stubs = context.LoadFromAssemblyName(new AssemblyName("Stubs"));
+        Assembly mod = context.LoadFromAssemblyName(new AssemblyName("Hivekeeper"));
+        var lines = new List<string>();
+        stubs.GetType("BepInEx.Logging.ManualLogSource").GetEvent("LineWritten").AddEventHandler(null, new Action<string>(lines.Add));
+        stubs.GetType("Game").GetMethod("Boot").Invoke(null, null);
+        beforeLoad?.Invoke(stubs);
+        stubs.GetType("BepInEx.Bootstrap.Chainloader").GetMethod("LoadPlugin").Invoke(null, new object[] { mod.Location, gameFolder });
+        return (mod.GetType("Hivekeeper.HivekeeperPlugin"), lines);
+    }
+
+    class Isolated : AssemblyLoadContext
+    {
+        readonly string folder;
+        public Isolated(string folder) : base(true) { this.folder = folder; }
+        protected override Assembly Load(AssemblyName name) =>
+            name.Name == "Stubs" || name.Name == "Hivekeeper" ? LoadFromAssemblyPath(Path.Combine(folder, name.Name + ".dll")) : null;
+    }
+}
