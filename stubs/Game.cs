@@ -60,6 +60,11 @@ public static class Game
         scene.cachedName = sceneName;
         SceneCatalog.mostRecentSceneDef = scene;
         stageObject = new GameObject("Stage");
+        var ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
+        ground.transform.SetParent(stageObject.transform, false);
+        BoxCollider box = ground.AddComponent<BoxCollider>();
+        box.center = new Vector3(0f, -0.5f, 0f);
+        box.size = new Vector3(2000f, 1f, 2000f);
         NodeGraph air = ScriptableObject.CreateInstance<NodeGraph>();
         for (int x = -40; x <= 40; x += 8)
             for (int z = -40; z <= 40; z += 8)
@@ -73,6 +78,32 @@ public static class Game
     /// <summary>A monster of the master prefab on the monster team at the position.</summary>
     public static CharacterMaster SpawnMonster(GameObject masterPrefab, Vector3 position) =>
         new MasterSummon { masterPrefab = masterPrefab, position = position, teamIndexOverride = TeamIndex.Monster, ignoreTeamMemberLimit = true }.Perform();
+
+    /// <summary>The local player's aim: from the body's core toward the point.</summary>
+    public static void AimAt(Vector3 point)
+    {
+        InputBankTest input = playerBody.inputBank;
+        input.aimOrigin = playerBody.corePosition;
+        input.aimDirection = point - input.aimOrigin;
+    }
+
+    /// <summary>Holds the skill's button for the seconds (one button state a frame), then releases it.</summary>
+    public static void Hold(SkillSlot slot, float seconds)
+    {
+        for (int i = Mathf.CeilToInt(seconds * 60f); i > 0; i--) { Press(slot, true); Step(1); }
+        Press(slot, false);
+        Step(1);
+    }
+
+    static void Press(SkillSlot slot, bool down)
+    {
+        InputBankTest input = playerBody ? playerBody.inputBank : null;
+        if (!input) return;
+        if (slot == SkillSlot.Primary) input.skill1.PushState(down);
+        else if (slot == SkillSlot.Secondary) input.skill2.PushState(down);
+        else if (slot == SkillSlot.Utility) input.skill3.PushState(down);
+        else input.skill4.PushState(down);
+    }
 
     /// <summary>Steps the given number of frames of 1/60 s.</summary>
     public static void Step(int frames)

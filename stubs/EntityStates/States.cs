@@ -1,6 +1,7 @@
 // Stand-in for the game's entity states (EntityStates): the state base classes the mod's skill
 // states derive from, run by the stand-in EntityStateMachine, and the vanilla states it names.
 using System;
+using System.Linq;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -95,6 +96,10 @@ namespace EntityStates
             isSprinting = Animator.StringToHash("isSprinting");
     }
 
+    /// <summary>
+    /// The body's main state: movement from the input bank, jumps, the animator's movement
+    /// parameters, and the skills whose buttons are held.
+    /// </summary>
     public class GenericCharacterMain : BaseState
     {
         public struct AnimParamAvailability { public bool isGrounded, isMoving, isSprinting; }
@@ -102,10 +107,76 @@ namespace EntityStates
         public bool hasModelAnimator;
         public AnimParamAvailability characterAnimParamAvailability;
         public Vector3 moveVector;
-        public virtual void HandleMovements() { }
-        public virtual void UpdateAnimationParameters() { }
-        public virtual void ProcessJump() { }
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            modelAnimator = GetModelAnimator();
+            hasModelAnimator = modelAnimator;
+            if (hasModelAnimator)
+                characterAnimParamAvailability = new AnimParamAvailability
+                {
+                    isGrounded = modelAnimator.parameters.Any(p => p.name == "isGrounded"),
+                    isMoving = modelAnimator.parameters.Any(p => p.name == "isMoving"),
+                    isSprinting = modelAnimator.parameters.Any(p => p.name == "isSprinting")
+                };
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (!isAuthority) return;
+            moveVector = inputBank ? inputBank.moveVector : Vector3.zero;
+            HandleMovements();
+            ProcessJump();
+            PerformInputs();
+        }
+
+        public override void Update()
+        {
+            base.Update();
+            UpdateAnimationParameters();
+        }
+
+        public virtual void HandleMovements()
+        {
+            if (characterMotor) characterMotor.moveDirection = moveVector;
+            if (characterDirection) characterDirection.moveVector = moveVector;
+        }
+
+        public virtual void ProcessJump()
+        {
+            if (inputBank && inputBank.jump.justPressed && characterMotor && characterMotor.isGrounded)
+            {
+                characterMotor.velocity.y = characterBody ? characterBody.jumpPower : 15f;
+                characterMotor.isGrounded = false;
+            }
+        }
+
+        public virtual void UpdateAnimationParameters()
+        {
+            if (!hasModelAnimator) return;
+            if (characterAnimParamAvailability.isGrounded) modelAnimator.SetBool(AnimationParameters.isGrounded, isGrounded);
+            if (characterAnimParamAvailability.isMoving) modelAnimator.SetBool(AnimationParameters.isMoving, moveVector.sqrMagnitude > 0.01f);
+            if (characterAnimParamAvailability.isSprinting) modelAnimator.SetBool(AnimationParameters.isSprinting, characterBody && characterBody.isSprinting);
+        }
+
         public virtual bool CanExecuteSkill(GenericSkill skillSlot) => true;
+
+        void PerformInputs()
+        {
+            if (!inputBank || !skillLocator) return;
+            Use(skillLocator.primary, inputBank.skill1);
+            Use(skillLocator.secondary, inputBank.skill2);
+            Use(skillLocator.utility, inputBank.skill3);
+            Use(skillLocator.special, inputBank.skill4);
+        }
+
+        void Use(GenericSkill skill, InputBankTest.ButtonState button)
+        {
+            if (!skill || !skill.skillDef || !(skill.skillDef.mustKeyPress ? button.justPressed : button.down)) return;
+            if (CanExecuteSkill(skill)) skill.ExecuteIfReady();
+        }
     }
 }
 namespace EntityStates.Mage { public class MageCharacterMain : GenericCharacterMain { } }

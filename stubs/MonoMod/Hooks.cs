@@ -1,6 +1,6 @@
 // Working replacement of the MonoMod hooks the mod uses: each On.* event adds a hook that runs as a
 // chain around the stand-in's own method (the last one added outermost); each IL.* event rewrites
-// the stand-in method's IL (see ILPatcher.cs) and the patched method runs from then on.
+// the stand-in method's IL (see Cil.cs) and the patched method runs from then on.
 using System;
 using System.Collections.Generic;
 

@@ -185,6 +185,7 @@ namespace RoR2
             GameObject go = UnityEngine.Object.Instantiate(bodyPrefab, position, rotation);
             body = go.GetComponent<CharacterBody>();
             body.master = this;
+            body.isPlayerControlled = playerCharacterMasterController;
             if (body.teamComponent) body.teamComponent.teamIndex = teamIndex;
             lostBodyToDeath = false;
             foreach (BaseAI ai in GetComponents<BaseAI>()) ai.body = body;

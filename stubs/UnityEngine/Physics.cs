@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's physics: flat ground at y = 0 on the world layer plus the scene's
-// enabled colliders (as their bounding boxes), for the ray and line casts the mod makes.
+// Stand-in for the Unity engine's physics: the scene's enabled colliders (as their bounding boxes;
+// the stage's ground is one at y = 0 on the world layer), for the ray and line casts the mod makes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -69,7 +69,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        /// <summary>The layer of the flat ground at y = 0 (the game's world layer).</summary>
+        /// <summary>The game's world layer, where the ground lies.</summary>
         public static int groundLayer = 11;
         public static Vector3 gravity = new Vector3(0f, -30f, 0f);
         static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
@@ -85,11 +85,6 @@ namespace UnityEngine
         {
             direction = direction.normalized;
             var hits = new List<RaycastHit>();
-            if ((layerMask & (1 << groundLayer)) != 0 && direction.y < -1e-6f && origin.y >= 0f)
-            {
-                float d = origin.y / -direction.y;
-                if (d <= maxDistance) hits.Add(new RaycastHit { point = origin + direction * d, normal = Vector3.up, distance = d });
-            }
             Collider.all.RemoveAll(c => c == null);
             foreach (Collider c in Collider.all)
             {
