@@ -54,7 +54,14 @@ public static class Game
     /// <summary>A new stage: the scene's objects but the run's are gone, the player's body respawns.</summary>
     public static void StartStage(string sceneName)
     {
-        if (stageObject) Object.DestroyImmediate(stageObject);
+        if (stageObject)
+        {
+            // The old scene unloads: all but the run and the players' masters goes.
+            var kept = PlayerCharacterMasterController.instances.Select(p => p.gameObject).Append(runObject).Where(g => !g.persistent).ToList();
+            kept.ForEach(g => g.persistent = true);
+            Engine.Clear();
+            kept.ForEach(g => g.persistent = false);
+        }
         SceneManager.activeSceneName = sceneName;
         SceneDef scene = ScriptableObject.CreateInstance<SceneDef>();
         scene.cachedName = sceneName;

@@ -180,4 +180,40 @@ namespace EntityStates
     }
 }
 namespace EntityStates.Mage { public class MageCharacterMain : GenericCharacterMain { } }
-namespace EntityStates.FlyingVermin.Weapon { public class Spit : BaseState { } }
+namespace EntityStates.FlyingVermin.Weapon
+{
+    /// <summary>The Blind Pest's spit: one projectile from the mouth along the aim, then back to main after the duration.</summary>
+    public class Spit : BaseState
+    {
+        public static GameObject projectilePrefab;
+        public static float damageCoefficient = 2f, baseDuration = 2f;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            FireProjectile();
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (fixedAge >= baseDuration / attackSpeedStat && isAuthority) outer.SetNextStateToMain();
+        }
+
+        public void FireProjectile() =>
+            MonoMod.HookChain.Build(On.EntityStates.FlyingVermin.Weapon.Spit.fireProjectile, (On.EntityStates.FlyingVermin.Weapon.Spit.orig_FireProjectile)FireProjectileCore, (h, o) => s => h(o, s))(this);
+
+        static void FireProjectileCore(Spit self)
+        {
+            if (!self.isAuthority || !projectilePrefab || !RoR2.Projectile.ProjectileManager.instance) return;
+            Ray aim = self.GetAimRay();
+            Transform muzzle = self.FindModelChild("MuzzleMouth");
+            RoR2.Projectile.ProjectileManager.instance.FireProjectile(new RoR2.Projectile.FireProjectileInfo
+            {
+                projectilePrefab = projectilePrefab, owner = self.gameObject, position = muzzle ? muzzle.position : aim.origin,
+                rotation = Util.QuaternionSafeLookRotation(aim.direction), damage = self.damageStat * damageCoefficient, crit = self.RollCrit(),
+                damageTypeOverride = DamageType.Generic | DamageSource.Primary
+            });
+        }
+    }
+}

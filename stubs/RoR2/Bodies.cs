@@ -73,6 +73,7 @@ namespace RoR2
         {
             hasStarted = true;
             RecalculateStats();
+            UpdateItemBehaviours();
             if (healthComponent) { healthComponent.health = maxHealth; healthComponent.shield = maxShield; }
             onBodyStartGlobal?.Invoke(this);
             if (master) master.OnBodyStart(this);
@@ -122,14 +123,31 @@ namespace RoR2
         public void MarkAllStatsDirty() => statsDirty = true;
         public void AddSpreadBloom(float value) => spreadBloomAngle = Mathf.Min(spreadBloomAngle + value, 1f);
         public bool RollCrit() => Util.CheckRoll(crit, master);
-        internal void OnInventoryChanged() { statsDirty = true; onInventoryChanged?.Invoke(); }
+        internal void OnInventoryChanged() { statsDirty = true; if (hasStarted) UpdateItemBehaviours(); onInventoryChanged?.Invoke(); }
+
+        [NonSerialized] GameObject focusCrystalIndicator;
+        /// <summary>On the server, while the inventory holds them: the Frost Relic's icicle behaviour and the Focus Crystal's range sphere attached to the body.</summary>
+        void UpdateItemBehaviours()
+        {
+            if (!NetworkServer.active) return;
+            bool icicle = inventory && inventory.GetItemCount(RoR2Content.Items.Icicle) > 0, focus = inventory && inventory.GetItemCount(RoR2Content.Items.NearbyDamageBonus) > 0;
+            var icicleBehavior = GetComponent<Items.IcicleBodyBehavior>();
+            if (icicle && !icicleBehavior) gameObject.AddComponent<Items.IcicleBodyBehavior>();
+            else if (!icicle && icicleBehavior) Destroy(icicleBehavior);
+            if (focus && !focusCrystalIndicator)
+            {
+                focusCrystalIndicator = Instantiate(UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/NearbyDamageBonus/NearbyDamageBonusIndicator.prefab").WaitForCompletion());
+                focusCrystalIndicator.GetComponent<NetworkedBodyAttachment>().AttachToGameObjectAndSpawn(gameObject);
+            }
+            else if (!focus && focusCrystalIndicator) Destroy(focusCrystalIndicator);
+        }
         internal void OnSkillActivated(GenericSkill skill) => onSkillActivatedServer?.Invoke(skill);
 
         public void RecalculateStats() =>
             MonoMod.HookChain.Build(On.RoR2.CharacterBody.recalculateStats, IL.RoR2.CharacterBody.Patched ?? (On.RoR2.CharacterBody.orig_RecalculateStats)RecalculateStatsCore, (h, o) => b => h(o, b))(this);
 
         /// <summary>
-        /// Stats from base and level values, the level items, buffs (Slow50 halves movement,
+        /// Stats from base and level values, the level items, Syringes (+15 % attack speed each), buffs (Slow50 halves movement,
         /// Entangle stops it) and a plain ally bonus: +1 % damage for each other member of the team.
         /// </summary>
         static void RecalculateStatsCore(CharacterBody self)
@@ -147,7 +165,7 @@ namespace RoR2
             self.jumpPower = self.baseJumpPower;
             int allies = team == TeamIndex.None ? 0 : Math.Max(0, TeamComponent.GetTeamMembers(team).Count - 1);
             self.damage = (self.baseDamage + self.levelDamage * levels) * (1f + 0.01f * allies);
-            self.attackSpeed = self.baseAttackSpeed + self.levelAttackSpeed * levels;
+            self.attackSpeed = (self.baseAttackSpeed + self.levelAttackSpeed * levels) * (1f + 0.15f * (self.inventory ? self.inventory.GetItemCount(RoR2Content.Items.Syringe) : 0));
             self.crit = self.baseCrit;
             self.armor = self.baseArmor + self.levelArmor * levels;
             if (self.HasBuff(RoR2Content.Buffs.Slow50)) self.moveSpeed *= 0.5f;
@@ -155,6 +173,8 @@ namespace RoR2
             self.onRecalculateStats?.Invoke(self);
             self.maxBarrier = self.maxHealth + self.maxShield;
             if (self.healthComponent) self.healthComponent.barrier = Math.Min(self.healthComponent.barrier, self.maxBarrier);
+            // A spawned body that has not started yet is at full health from its first stats on.
+            if (self.healthComponent && !self.hasStarted && self.healthComponent.health <= 0f) { self.healthComponent.health = self.maxHealth; self.healthComponent.shield = self.maxShield; }
         }
     }
 
@@ -432,7 +452,8 @@ namespace RoR2
             float dt = Time.fixedDeltaTime;
             CharacterBody body = GetComponent<CharacterBody>();
             Vector3 wish = moveDirection * (body ? body.moveSpeed : 7f);
-            if (isGrounded || isFlying) { velocity.x = wish.x; velocity.z = wish.z; if (isFlying) velocity.y = wish.y; }
+            // Steered toward the wished velocity at the body's acceleration, so knock-back lasts a moment.
+            if (isGrounded || isFlying) velocity = Vector3.MoveTowards(velocity, new Vector3(wish.x, isFlying ? wish.y : velocity.y, wish.z), (body ? body.acceleration : 80f) * dt);
             if (!isGrounded && !isFlying && gravityParameters.channeledAntiGravityGranterCount <= 0) velocity += Physics.gravity * dt;
             Vector3 p = transform.position + velocity * dt + rootMotion;
             rootMotion = Vector3.zero;

@@ -67,7 +67,7 @@ namespace RoR2
 
         public CharacterMaster Perform() => MonoMod.HookChain.Build(On.RoR2.MasterSummon.perform, (On.RoR2.MasterSummon.orig_Perform)PerformCore, (h, o) => s => h(o, s))(this);
 
-        /// <summary>Refuses when the team is at its limit; else a master in the scene, owned by the summoner, spawning its body.</summary>
+        /// <summary>Refuses when the team is at its limit; else a master in the scene, owned by the summoner (with the minion leash item), spawning its body.</summary>
         static CharacterMaster PerformCore(MasterSummon self)
         {
             CharacterBody summoner = self.summonerBodyObject ? self.summonerBodyObject.GetComponent<CharacterBody>() : null;
@@ -81,6 +81,7 @@ namespace RoR2
             {
                 (go.GetComponent<MinionOwnership>() ?? go.AddComponent<MinionOwnership>()).SetOwner(summoner.master);
                 foreach (BaseAI ai in go.GetComponents<BaseAI>()) ai.leader.gameObject = summoner.gameObject;
+                if (master.inventory) master.inventory.GiveItem(RoR2Content.Items.MinionLeash);
             }
             self.preSpawnSetupCallback?.Invoke(master);
             NetworkServer.Spawn(go);
@@ -187,6 +188,7 @@ namespace RoR2
             public static readonly ItemDef NearbyDamageBonus = ItemCatalog.Add("NearbyDamageBonus", ItemTag.Damage);
             public static readonly ItemDef Hoof = ItemCatalog.Add("Hoof", ItemTag.Utility, ItemTag.SprintRelated);
             public static readonly ItemDef Syringe = ItemCatalog.Add("Syringe", ItemTag.Damage);
+            public static readonly ItemDef Infusion = ItemCatalog.Add("Infusion", ItemTag.Utility);
         }
         public static class Buffs
         {
@@ -244,18 +246,32 @@ namespace RoR2
         public AssetReferenceT<SkinDefParams> skinDefParamsAddress;
         public CharacterModel.RendererInfo[] baseRendererInfos => skinDefParams ? skinDefParams.rendererInfos : new CharacterModel.RendererInfo[0];
 
-        /// <summary>Puts the skin's renderer infos and meshes on its model.</summary>
+        /// <summary>Puts the skin's renderer infos and meshes on its model, each renderer found on the model at its path below rootObject.</summary>
         public void Apply(GameObject model)
         {
             foreach (SkinDef b in baseSkins) if (b) b.Apply(model);
             if (!skinDefParams) return;
             CharacterModel characterModel = model.GetComponent<CharacterModel>();
-            if (characterModel) characterModel.baseRendererInfos = (CharacterModel.RendererInfo[])skinDefParams.rendererInfos.Clone();
+            if (characterModel) characterModel.baseRendererInfos = skinDefParams.rendererInfos.Select(i => { i.renderer = Twin(i.renderer, model); return i; }).ToArray();
             foreach (SkinDefParams.MeshReplacement r in skinDefParams.meshReplacements)
             {
-                if (r.renderer is SkinnedMeshRenderer skinned) skinned.sharedMesh = r.mesh;
-                else if (r.renderer && r.renderer.GetComponent<MeshFilter>()) r.renderer.GetComponent<MeshFilter>().sharedMesh = r.mesh;
+                Renderer renderer = Twin(r.renderer, model);
+                if (renderer is SkinnedMeshRenderer skinned) skinned.sharedMesh = r.mesh;
+                else if (renderer && renderer.GetComponent<MeshFilter>()) renderer.GetComponent<MeshFilter>().sharedMesh = r.mesh;
             }
+        }
+
+        Renderer Twin(Renderer renderer, GameObject model)
+        {
+            if (!renderer || !rootObject) return renderer;
+            string path = null;
+            for (Transform t = renderer.transform; t != rootObject.transform; t = t.parent)
+            {
+                if (!t) return renderer;
+                path = path == null ? t.name : t.name + "/" + path;
+            }
+            Transform twin = path == null ? model.transform : model.transform.Find(path);
+            return twin ? twin.GetComponent<Renderer>() : null;
         }
     }
 
@@ -334,8 +350,22 @@ namespace RoR2
         [NonSerialized] public int finalIcicleCount;
         [NonSerialized] float attackStopwatch, icicleDuration;
 
+        void OnEnable() => GlobalEventManager.onCharacterDeathGlobal += OnCharacterDeath;
+        void OnDisable() => GlobalEventManager.onCharacterDeathGlobal -= OnCharacterDeath;
+
+        /// <summary>A kill by the owner adds an icicle for 5 s (server); the first one activates the storm.</summary>
+        void OnCharacterDeath(DamageReport report)
+        {
+            if (!NetworkServer.active || !owner || report.attacker != owner) return;
+            finalIcicleCount++;
+            icicleDuration = 5f;
+            OnIcicleGained();
+            if (finalIcicleCount == 1) OnIciclesActivated();
+        }
+
+        /// <summary>The look of a new icicle: the storm's particles play.</summary>
         public void OnIcicleGained() =>
-            MonoMod.HookChain.Build(On.RoR2.IcicleAuraController.onIcicleGained, (On.RoR2.IcicleAuraController.orig_OnIcicleGained)(s => { s.finalIcicleCount++; s.icicleDuration = 5f; }), (h, o) => s => h(o, s))(this);
+            MonoMod.HookChain.Build(On.RoR2.IcicleAuraController.onIcicleGained, (On.RoR2.IcicleAuraController.orig_OnIcicleGained)(s => { foreach (ParticleSystem p in s.auraParticles) if (p) p.Play(); }), (h, o) => s => h(o, s))(this);
 
         public void OnIciclesActivated() =>
             MonoMod.HookChain.Build(On.RoR2.IcicleAuraController.onIciclesActivated, (On.RoR2.IcicleAuraController.orig_OnIciclesActivated)(s => { foreach (ParticleSystem p in s.auraParticles) if (p) p.Play(); }), (h, o) => s => h(o, s))(this);
@@ -369,8 +399,10 @@ namespace RoR2.Items
         [NonSerialized] public IcicleAuraController icicleAura;
         public static GameObject icicleAuraPrefab;
         void OnEnable() => MonoMod.HookChain.Build(On.RoR2.Items.IcicleBodyBehavior.onEnable, (On.RoR2.Items.IcicleBodyBehavior.orig_OnEnable)OnEnableCore, (h, o) => s => h(o, s))(this);
+        void OnDisable() { if (icicleAura) Destroy(icicleAura.gameObject); }
         static void OnEnableCore(IcicleBodyBehavior self)
         {
+            if (!icicleAuraPrefab) icicleAuraPrefab = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Icicle/IcicleAura.prefab").WaitForCompletion();
             if (!NetworkServer.active || !icicleAuraPrefab) return;
             if (!self.body) self.body = self.GetComponent<CharacterBody>();
             GameObject aura = UnityEngine.Object.Instantiate(icicleAuraPrefab, self.transform.position, Quaternion.identity);

@@ -102,6 +102,7 @@ namespace RoR2
         [NonSerialized] SkillDef baseDef;
         [NonSerialized] readonly List<(object source, SkillDef def, SkillOverridePriority priority)> overrides = new List<(object, SkillDef, SkillOverridePriority)>();
         [NonSerialized] public EntityStateMachine stateMachine;
+        [NonSerialized] readonly Dictionary<SkillDef, (int stock, float stopwatch)> kept = new Dictionary<SkillDef, (int, float)>();
 
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef baseSkill => baseDef ? baseDef : _skillFamily && _skillFamily.variants.Length > 0 ? _skillFamily.variants[0].skillDef : null;
@@ -113,11 +114,14 @@ namespace RoR2
 
         void Awake() { baseDef = baseSkill; AssignSkill(); }
 
-        void AssignSkill()
+        /// <summary>A skill that an override set aside comes back with the stock it had; others restock if they ask to.</summary>
+        void AssignSkill(SkillDef previous = null)
         {
+            if (previous && previous != skillDef) kept[previous] = (stock, rechargeStopwatch);
             if (!skillDef) return;
             stateMachine = EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName);
-            if (skillDef.fullRestockOnAssign || stock > maxStock) stock = maxStock;
+            if (previous != skillDef && kept.Remove(skillDef, out var k)) (stock, rechargeStopwatch) = k;
+            else if (skillDef.fullRestockOnAssign || stock > maxStock) stock = maxStock;
         }
 
         void FixedUpdate() { if (skillDef) skillDef.OnFixedUpdate(this, Time.fixedDeltaTime); }
@@ -132,9 +136,10 @@ namespace RoR2
         public void AddOneStock() => stock = Math.Min(stock + 1, maxStock);
         public bool IsReady() => skillDef && skillDef.IsReady(this);
 
+        /// <summary>Runs the skill when it is ready and its state may interrupt its machine's current (or pending) state.</summary>
         public bool ExecuteIfReady()
         {
-            if (!IsReady()) return false;
+            if (!IsReady() || !stateMachine || !stateMachine.CanInterruptState(skillDef.interruptPriority)) return false;
             skillDef.OnExecute(this);
             characterBody?.OnSkillActivated(this);
             return true;
@@ -143,13 +148,15 @@ namespace RoR2
         public void SetSkillOverride(object source, SkillDef skillDef, SkillOverridePriority priority)
         {
             if (overrides.Any(o => o.source == source && o.def == skillDef)) return;
+            SkillDef previous = this.skillDef;
             overrides.Add((source, skillDef, priority));
-            AssignSkill();
+            AssignSkill(previous);
         }
         public void UnsetSkillOverride(object source, SkillDef skillDef, SkillOverridePriority priority)
         {
+            SkillDef previous = this.skillDef;
             overrides.RemoveAll(o => o.source == source && o.def == skillDef);
-            AssignSkill();
+            AssignSkill(previous);
         }
     }
 }
@@ -169,8 +176,8 @@ namespace RoR2.Skills
         public bool beginSkillCooldownOnSkillEnd, canceledFromSprinting, cancelSprintingOnActivation = true, dontAllowPastMaxStocks,
             forceSprintDuringState, fullRestockOnAssign = true, isCombatSkill = true, mustKeyPress, resetCooldownTimerOnUse;
 
-        public virtual bool IsReady(GenericSkill skillSlot) =>
-            skillSlot.stock >= requiredStock && skillSlot.stateMachine && skillSlot.stateMachine.CanInterruptState(interruptPriority);
+        /// <summary>Stock and cooldown: enough stock for a use.</summary>
+        public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
 
         protected virtual EntityState InstantiateNextState(GenericSkill skillSlot)
         {
@@ -200,7 +207,8 @@ namespace RoR2.Skills
         public interface IStepSetter { void SetStep(int i); }
         public int stepCount = 2;
         public float stepGraceDuration = 0.1f;
-        [NonSerialized] readonly Dictionary<GenericSkill, (int step, float time)> steps = new Dictionary<GenericSkill, (int, float)>();
+        /// <summary>Per slot: the next step and how long the slot's machine has been back in its main state since the last use.</summary>
+        [NonSerialized] readonly Dictionary<GenericSkill, (int step, float idle)> steps = new Dictionary<GenericSkill, (int, float)>();
 
         protected override EntityState InstantiateNextState(GenericSkill skillSlot)
         {
@@ -214,15 +222,16 @@ namespace RoR2.Skills
         {
             base.OnExecute(skillSlot);
             steps.TryGetValue(skillSlot, out var s);
-            steps[skillSlot] = ((s.step + 1) % stepCount, Time.fixedTime);
+            steps[skillSlot] = ((s.step + 1) % stepCount, 0f);
         }
 
+        /// <summary>Not used again within the grace time after its state ended: the next use starts from step 0.</summary>
         public override void OnFixedUpdate(GenericSkill skillSlot, float deltaTime)
         {
             base.OnFixedUpdate(skillSlot, deltaTime);
-            if (steps.TryGetValue(skillSlot, out var s) && skillSlot.stateMachine && skillSlot.stateMachine.IsInMainState()
-                && Time.fixedTime - s.time > stepGraceDuration + 1f)
-                steps[skillSlot] = (0, s.time);
+            if (!steps.TryGetValue(skillSlot, out var s) || !skillSlot.stateMachine || !skillSlot.stateMachine.IsInMainState() || skillSlot.stateMachine.HasPendingState()) return;
+            s.idle += deltaTime;
+            steps[skillSlot] = (s.idle > stepGraceDuration ? 0 : s.step, s.idle);
         }
     }
 

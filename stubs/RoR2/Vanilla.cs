@@ -53,6 +53,7 @@ namespace RoR2
                 case "RoR2/Base/Huntress/HuntressTrackingIndicator.prefab": return TrackingIndicator();
                 case "RoR2/Base/Huntress/HuntressArrowRainIndicator.prefab": return ArrowRainIndicator();
                 case "RoR2/Base/NearbyDamageBonus/NearbyDamageBonusIndicator.prefab": return FocusCrystalIndicator();
+                case "RoR2/Base/Icicle/IcicleAura.prefab": return IcicleAura();
                 case "RoR2/Base/Commando/TracerCommandoDefault.prefab": return TracerEffect();
                 case "RoR2/Base/Commando/HitsparkCommando.prefab":
                     return Particles(Effect("HitsparkCommando", ""), new Color(1f, 0.8f, 0.3f), false);
@@ -153,12 +154,26 @@ namespace RoR2
             go.AddComponent<InteractionDriver>();
             go.AddComponent<DeathRewards>();
             Skill(body, SkillSlot.Primary, "FlyingVerminBodySpit", typeof(EntityStates.FlyingVermin.Weapon.Spit), 0.3f).beginSkillCooldownOnSkillEnd = true;
+            EntityStates.FlyingVermin.Weapon.Spit.projectilePrefab = SpitProjectile();
             GameObject model = body.modelLocator.modelTransform.gameObject;
             Transform bone = Chain(model.transform, "FlyingVerminArmature/ROOT/Body", Vector3.zero, Vector3.zero, new Vector3(0f, 0.5f, 0f));
             Locator(model, ("MuzzleMouth", Child(bone, "MuzzleMouth", new Vector3(0f, -0.2f, 0.7f))));
             Model(model, body, "FlyingVerminMesh", Standard("matFlyingVermin", new Color(0.5f, 0.2f, 0.6f), new Color(0.85f, 0.6f, 0.3f), new Color(0.9f, 0.3f, 0.5f)),
                 model.transform.Find("FlyingVerminArmature/ROOT"), Box("FlyingVerminMesh", new Vector3(-0.6f, 0f, -0.7f), new Vector3(0.6f, 1f, 0.7f)), Animations("animFlyingVermin"));
             Hurtbox(body, "Hurtbox", new Vector3(0f, 0.5f, 0f), 0.6f, 1.2f);
+            return go;
+        }
+
+        /// <summary>The spit: a small ball flying straight that bursts on touch.</summary>
+        static GameObject SpitProjectile()
+        {
+            var go = new GameObject("FlyingVerminSpitProjectile");
+            go.AddComponent<NetworkIdentity>();
+            go.AddComponent<ProjectileController>();
+            go.AddComponent<ProjectileSimple>().desiredForwardSpeed = 40f;
+            go.AddComponent<ProjectileDamage>();
+            go.AddComponent<ProjectileImpactExplosion>().blastRadius = 1.5f;
+            go.AddComponent<SphereCollider>().radius = 0.3f;
             return go;
         }
 
@@ -246,6 +261,17 @@ namespace RoR2
             MeshOn(Child(indicator.transform, "Sphere", Vector3.zero).gameObject, Box("mdlSphere", Vector3.one * -13f, Vector3.one * 13f),
                 FX("matNearbyDamageBonusRangeIndicator", new Color(0.9f, 0.3f, 0.3f), new Color(0.8f, 0.1f, 0.2f), new Color(1f, 0.6f, 0.5f)));
             return indicator;
+        }
+
+        /// <summary>The Frost Relic's storm: its controller and the storm particles, still until the storm activates.</summary>
+        static GameObject IcicleAura()
+        {
+            var aura = new GameObject("IcicleAura");
+            aura.AddComponent<NetworkIdentity>();
+            ParticleSystem storm = Particles(Child(aura.transform, "Storm", Vector3.zero).gameObject, new Color(0.6f, 0.85f, 1f), false).GetComponent<ParticleSystem>();
+            storm.Stop();
+            aura.AddComponent<IcicleAuraController>().auraParticles = new[] { storm };
+            return aura;
         }
 
         // ---- effects
@@ -424,7 +450,9 @@ namespace RoR2
             {
                 stateMachines[i] = go.AddComponent<EntityStateMachine>();
                 stateMachines[i].customName = machines[i];
-                stateMachines[i].initialStateType = stateMachines[i].mainStateType = new SerializableEntityStateType(i == 0 ? mainState : typeof(Idle));
+                // No initial state of their own: each machine wakes in its main state, which the
+                // mod may still change on a copy.
+                stateMachines[i].mainStateType = new SerializableEntityStateType(i == 0 ? mainState : typeof(Idle));
             }
             go.AddComponent<NetworkStateMachine>().stateMachines = stateMachines;
             EntityStateMachine[] idle = stateMachines[1..];
