@@ -34,6 +34,8 @@ public static class Game
     public static void StartRun(string survivorName, string sceneName = "golemplains")
     {
         NetworkServer.active = true;
+        // Every run starts from the same seed, so a run plays the same whatever came before it.
+        Random.InitState(1);
         runObject = new GameObject("Run");
         runObject.AddComponent<Run>();
         runObject.AddComponent<TeamManager>();

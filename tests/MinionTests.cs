@@ -59,8 +59,8 @@ public class MinionTests
             Assert.Equal(AIUtil.returnDriverName, ai.skillDriverEvaluation.dominantSkillDriver.customName);
             StepUntil(() => (bee.transform.position - anchor.position).magnitude < 2.5f);
 
-            // A Blind Pest by the hive becomes the Worker's enemy; it spits a projectile at it.
-            CharacterBody pest = Game.SpawnMonster(Pest, new Vector3(4f, 3f, 8f)).GetBody();
+            // A Blind Pest in the hive's zone becomes the Worker's enemy; it spits a projectile at it.
+            CharacterBody pest = Game.SpawnMonster(Pest, new Vector3(4f, 3f, -12f)).GetBody();
             StepUntil(() => ai.currentEnemy.characterBody == pest);
             StepUntil(() => hits.Any(r => r.attacker == bee.gameObject && r.victimBody == pest));
             DamageReport spit = hits.First(r => r.attacker == bee.gameObject);
@@ -185,6 +185,7 @@ public class MinionTests
             float last = Pool(Player);
             CharacterMaster[] earlier = Bees(BeeType.Worker);
             Player.healthComponent.Suicide();
+            Game.Step(1);
             worker.healthComponent.Suicide();
             Game.StepSeconds(Settings.spawnInterval.Value + 0.1f);
             CharacterBody late = Bees(BeeType.Worker).Except(earlier).Single().GetBody();

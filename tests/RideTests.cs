@@ -1,7 +1,6 @@
 // J17, J18, J19, J26 (riding half): the Honey Lash, riding a bee, the catch marker, the mount pose.
 using System.Linq;
 using System.Reflection;
-using Hivekeeper;
 using Hivekeeper.Modules;
 using Hivekeeper.SkillStates;
 using R2API;
@@ -9,13 +8,9 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using Xunit;
-using Xunit.Abstractions;
 
 public class RideTests
 {
-    readonly ITestOutputHelper output;
-    public RideTests(ITestOutputHelper output) { this.output = output; }
-
     static GameObject Master(string address) => Addressables.LoadAssetAsync<GameObject>(address).WaitForCompletion();
 
     /// <summary>A run whose player has placed a hive ahead, with bees hatched and the lash ready.</summary>

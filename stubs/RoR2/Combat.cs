@@ -307,8 +307,7 @@ namespace RoR2
 
     public static class Util
     {
-        static readonly System.Random random = new System.Random(7);
-        public static bool CheckRoll(float percentChance, CharacterMaster master = null) => percentChance > 0f && random.NextDouble() * 100.0 < percentChance;
+        public static bool CheckRoll(float percentChance, CharacterMaster master = null) => percentChance > 0f && UnityEngine.Random.value * 100f < percentChance;
         public static uint PlaySound(string soundString, GameObject gameObject) => AkSoundEngine.PostEvent(soundString, gameObject);
         public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat) => PlaySound(soundString, gameObject);
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) =>

@@ -112,15 +112,16 @@ namespace RoR2
         public float baseRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0f;
         public float cooldownRemaining => stock >= maxStock ? 0f : baseRechargeInterval - rechargeStopwatch;
 
-        void Awake() { baseDef = baseSkill; AssignSkill(); }
+        /// <summary>A body starts with every skill's full stock.</summary>
+        void Awake() { baseDef = baseSkill; AssignSkill(); stock = maxStock; }
 
-        /// <summary>A skill that an override set aside comes back with the stock it had; others restock if they ask to.</summary>
+        /// <summary>A skill restocks on assignment if it asks to; else one that an override set aside comes back with the stock it had.</summary>
         void AssignSkill(SkillDef previous = null)
         {
             if (previous && previous != skillDef) kept[previous] = (stock, rechargeStopwatch);
             if (!skillDef) return;
             stateMachine = EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName);
-            if (previous != skillDef && kept.Remove(skillDef, out var k)) (stock, rechargeStopwatch) = k;
+            if (!skillDef.fullRestockOnAssign && previous != skillDef && kept.Remove(skillDef, out var k)) (stock, rechargeStopwatch) = k;
             else if (skillDef.fullRestockOnAssign || stock > maxStock) stock = maxStock;
         }
 
