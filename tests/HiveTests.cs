@@ -19,15 +19,6 @@ public class HiveTests
         for (int i = 0; i < frames; i++) { Player.inputBank.skill3.PushState(down); Game.Step(1); }
     }
 
-    /// <summary>The player aims at the ground point and holds then releases utility; the hive it placed.</summary>
-    static HiveController Place(Vector3 at, float seconds = 0.2f)
-    {
-        Game.AimAt(at);
-        Game.Hold(SkillSlot.Utility, seconds);
-        Game.Step(1);
-        return HiveController.FindHive(Player);
-    }
-
     static CharacterMaster[] Bees() =>
         CharacterMaster.readOnlyInstancesList.Where(m => m.GetComponent<BeeBrain>() && m.GetBody() && m.GetBody().healthComponent.alive).ToArray();
 
@@ -60,7 +51,7 @@ public class HiveTests
             Game.StepSeconds(Settings.hiveCooldown.Value);
             CharacterMaster[] bees = Bees();
             Assert.Equal(4, bees.Length);
-            HiveController second = Place(new Vector3(-10f, 0f, 5f));
+            HiveController second = Host.PlaceHive(new Vector3(-10f, 0f, 5f));
             Game.Step(1);
             Assert.False(hive);
             Assert.NotSame(hive, second);
@@ -79,19 +70,19 @@ public class HiveTests
         {
             // High above the ground no spot is found: the stock comes back and nothing is placed.
             TeleportHelper.TeleportBody(Player, new Vector3(0f, 300f, 0f));
-            Assert.Null(Place(new Vector3(0f, 300f, 20f)));
+            Assert.Null(Host.PlaceHive(new Vector3(0f, 300f, 20f)));
             Assert.Equal(1, Utility.stock);
             TeleportHelper.TeleportBody(Player, Vector3.zero);
             Game.Step(2);
 
             Player.AddBuff(HiveContent.hiveLockoutBuff);
-            Assert.Null(Place(new Vector3(0f, 0f, 10f)));
+            Assert.Null(Host.PlaceHive(new Vector3(0f, 0f, 10f)));
             Player.RemoveBuff(HiveContent.hiveLockoutBuff);
             BeeRide.SetRiding(Player, true);
-            try { Assert.Null(Place(new Vector3(0f, 0f, 10f))); }
+            try { Assert.Null(Host.PlaceHive(new Vector3(0f, 0f, 10f))); }
             finally { BeeRide.SetRiding(Player, false); }
             Assert.Equal(1, Utility.stock);
-            Assert.NotNull(Place(new Vector3(0f, 0f, 10f)));
+            Assert.NotNull(Host.PlaceHive(new Vector3(0f, 0f, 10f)));
         }
         finally { Game.EndRun(); }
     }
@@ -104,7 +95,7 @@ public class HiveTests
         bool stays = Settings.hiveStaysOnDeath.Value;
         try
         {
-            HiveController hive = Place(new Vector3(0f, 0f, 10f));
+            HiveController hive = Host.PlaceHive(new Vector3(0f, 0f, 10f));
             // The quick start hatches the whole swarm 0.3 s apart, roles by their shares.
             Game.StepSeconds(1f);
             CharacterMaster[] bees = Bees();
@@ -194,30 +185,24 @@ public class HiveTests
         Game.StartRun("Hivekeeper");
         try
         {
-            Place(new Vector3(0f, 0f, 8f));
+            Host.PlaceHive(new Vector3(0f, 0f, 8f));
             Game.StepSeconds(1.5f);
             HealthComponent health = Player.healthComponent;
             health.health = health.fullHealth / 2f;
             float before = health.health, barrier = health.barrier;
-            StepUntil(() => health.health != before);
+            Host.StepUntil(() => health.health != before);
             Assert.Equal(before + health.fullHealth * Settings.nurseHealPercent.Value / 100f, health.health, 3);
-            StepUntil(() => health.barrier != barrier);
+            Host.StepUntil(() => health.barrier != barrier);
             Assert.Equal(barrier + health.fullCombinedHealth * Settings.guardBarrierPercent.Value / 100f, health.barrier, 3);
 
             // With every survivor well, the Nurse heals a hurt bee.
             health.health = health.fullHealth;
             HealthComponent bee = Bees().Single(b => b.GetComponent<BeeBrain>().type == BeeType.Guard).GetBody().healthComponent;
             bee.health = before = bee.fullHealth / 4f;
-            StepUntil(() => bee.health != before);
+            Host.StepUntil(() => bee.health != before);
             Assert.Equal(before + bee.fullHealth * Settings.nurseBeeHealPercent.Value / 100f, bee.health, 3);
         }
         finally { Game.EndRun(); }
-    }
-
-    static void StepUntil(System.Func<bool> done)
-    {
-        for (int i = 0; i < 600 && !done(); i++) Game.Step(1);
-        Assert.True(done());
     }
 
     [Fact]
@@ -232,7 +217,7 @@ public class HiveTests
             items.GiveItem(RoR2Content.Items.Hoof, 3);
             items.GiveItem(RoR2Content.Items.LevelBonus);
             items.GiveItem(RoR2Content.Items.Infusion);
-            HiveController hive = Place(new Vector3(0f, 0f, 8f));
+            HiveController hive = Host.PlaceHive(new Vector3(0f, 0f, 8f));
             Game.Step(2);
             Inventory bee = Bees()[0].inventory;
             Assert.Equal(2, bee.GetItemCount(RoR2Content.Items.Syringe));

@@ -8,6 +8,10 @@ using System.Runtime.Loader;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using Hivekeeper;
+using Hivekeeper.Modules;
+using RoR2;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -29,6 +33,26 @@ public static class Host
         plugin = (HivekeeperPlugin)Chainloader.LoadPlugin(PluginPath, gameFolder);
         Game.ContentLoaded();
         return plugin;
+    }
+
+    /// <summary>A game asset by its address.</summary>
+    public static T Asset<T>(string address) where T : UnityEngine.Object => Addressables.LoadAssetAsync<T>(address).WaitForCompletion();
+    public static GameObject Pest => Asset<GameObject>("RoR2/DLC1/FlyingVermin/FlyingVerminMaster.prefab");
+
+    /// <summary>The player aims at the ground point and holds then releases utility: the hive it placed.</summary>
+    public static HiveController PlaceHive(Vector3 at)
+    {
+        Game.AimAt(at);
+        Game.Hold(SkillSlot.Utility, 0.2f);
+        Game.Step(1);
+        return HiveController.FindHive(Game.playerBody);
+    }
+
+    /// <summary>Steps until the condition holds, at most the seconds, and asserts it.</summary>
+    public static void StepUntil(Func<bool> done, float seconds = 10f)
+    {
+        for (int i = 0; i < seconds * 60f && !done(); i++) Game.Step(1);
+        Assert.True(done());
     }
 
     public static string NewGameFolder()

@@ -15,7 +15,6 @@ using Object = UnityEngine.Object;
 
 public class LookTests
 {
-    static T Load<T>(string address) where T : Object => Addressables.LoadAssetAsync<T>(address).WaitForCompletion();
     static float Hue(Color color) { Color.RGBToHSV(color, out float hue, out _, out _); return hue; }
     static Transform Model(GameObject body) => body.GetComponent<ModelLocator>().modelTransform;
 
@@ -24,7 +23,7 @@ public class LookTests
     {
         Host.Load();
         Transform Jets(GameObject body) => Model(body).GetComponent<ChildLocator>().FindChild("JetOn");
-        Transform source = Jets(Load<GameObject>("RoR2/Base/Mage/MageBody.prefab")), jets = Jets(HivekeeperSurvivor.bodyPrefab);
+        Transform source = Jets(Host.Asset<GameObject>("RoR2/Base/Mage/MageBody.prefab")), jets = Jets(HivekeeperSurvivor.bodyPrefab);
         Material from = source.GetComponent<ParticleSystemRenderer>().sharedMaterial, to = jets.GetComponent<ParticleSystemRenderer>().sharedMaterial;
         Assert.NotSame(from, to);
         Assert.Equal(from.name + "Hivekeeper", to.name);
@@ -50,7 +49,7 @@ public class LookTests
     public void TintSwapsDefaultMaterialsSetLaterOnABodyInTheScene()
     {
         Host.Load();
-        GameObject prefab = PrefabAPI.InstantiateClone(Load<GameObject>("RoR2/DLC1/FlyingVermin/FlyingVerminBody.prefab"), "LookTintedBody", false);
+        GameObject prefab = PrefabAPI.InstantiateClone(Host.Asset<GameObject>("RoR2/DLC1/FlyingVermin/FlyingVerminBody.prefab"), "LookTintedBody", false);
         Recolor.nurse.TintCharacter(prefab);
         Game.StartRun("Hivekeeper");
         try
@@ -58,7 +57,7 @@ public class LookTests
             CharacterModel model = Model(Object.Instantiate(prefab, new Vector3(0f, 5f, 20f), Quaternion.identity)).GetComponent<CharacterModel>();
             Game.Step(1);
             Assert.True(Recolor.nurse.IsRecolored(model.baseRendererInfos[0].defaultMaterial));
-            Material later = Load<Material>("RoR2/Base/Mage/matMage.mat");
+            Material later = Host.Asset<Material>("RoR2/Base/Mage/matMage.mat");
             model.baseRendererInfos[0].defaultMaterial = later;
             Game.Step(2);
             Material shown = model.baseRendererInfos[0].defaultMaterial;

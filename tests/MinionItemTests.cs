@@ -16,8 +16,7 @@ public class MinionItemTests
     {
         Game.player.master.inventory.GiveItem(RoR2Content.Items.Icicle);
         Game.player.master.inventory.GiveItem(RoR2Content.Items.NearbyDamageBonus);
-        Game.AimAt(new Vector3(0f, 0f, 10f));
-        Game.Hold(SkillSlot.Utility, 0.2f);
+        Host.PlaceHive(new Vector3(0f, 0f, 10f));
         Game.StepSeconds(4f);
         return HiveMinion.instances.OfType<BeeContent.HiveBee>().ToArray();
     }
@@ -25,7 +24,7 @@ public class MinionItemTests
     /// <summary>Vagrants in a ring around the bee, sturdy enough to outlast its storm.</summary>
     static List<CharacterBody> Crowd(BeeContent.HiveBee bee, int count)
     {
-        GameObject master = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Vagrant/VagrantMaster.prefab").WaitForCompletion();
+        GameObject master = Host.Asset<GameObject>("RoR2/Base/Vagrant/VagrantMaster.prefab");
         var crowd = Enumerable.Range(0, count).Select(i => Game.SpawnMonster(master, bee.transform.position + Quaternion.Euler(0f, i * 360f / count, 0f) * Vector3.forward * 2f).GetBody()).ToList();
         Game.Step(1);
         foreach (CharacterBody body in crowd) body.healthComponent.health = 1e6f;

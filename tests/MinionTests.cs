@@ -13,25 +13,17 @@ using Xunit;
 public class MinionTests
 {
     static CharacterBody Player => Game.playerBody;
-    static GameObject Pest => Addressables.LoadAssetAsync<GameObject>("RoR2/DLC1/FlyingVermin/FlyingVerminMaster.prefab").WaitForCompletion();
 
     /// <summary>The player places a hive at the ground point and waits for the swarm.</summary>
     static HiveController Hive(Vector3 at)
     {
-        Game.AimAt(at);
-        Game.Hold(SkillSlot.Utility, 0.2f);
+        HiveController hive = Host.PlaceHive(at);
         Game.StepSeconds(1.5f);
-        return HiveController.FindHive(Player);
+        return hive;
     }
 
     static CharacterMaster[] Bees(BeeType type) =>
         CharacterMaster.readOnlyInstancesList.Where(m => m.GetComponent<BeeBrain>()?.type == type && m.GetBody()).ToArray();
-
-    static void StepUntil(System.Func<bool> done, float seconds = 10f)
-    {
-        for (int i = 0; i < seconds * 60f && !done(); i++) Game.Step(1);
-        Assert.True(done());
-    }
 
     [Fact]
     public void BeesFollowTheirAnchorAndWorkersSpitAtTheirEnemy()
@@ -57,12 +49,12 @@ public class MinionTests
             // Each bee keeps its own small spread around that point.
             Assert.InRange((anchor.position - leashed).magnitude, 0f, BeeBrain.spreadRadiusMax + BeeBrain.spreadHeight);
             Assert.Equal(AIUtil.returnDriverName, ai.skillDriverEvaluation.dominantSkillDriver.customName);
-            StepUntil(() => (bee.transform.position - anchor.position).magnitude < 2.5f);
+            Host.StepUntil(() => (bee.transform.position - anchor.position).magnitude < 2.5f);
 
-            // A Blind Pest in the hive's zone becomes the Worker's enemy; it spits a projectile at it.
-            CharacterBody pest = Game.SpawnMonster(Pest, new Vector3(4f, 3f, -12f)).GetBody();
-            StepUntil(() => ai.currentEnemy.characterBody == pest);
-            StepUntil(() => hits.Any(r => r.attacker == bee.gameObject && r.victimBody == pest));
+            // A Blind Host.Pest in the hive's zone becomes the Worker's enemy; it spits a projectile at it.
+            CharacterBody pest = Game.SpawnMonster(Host.Pest, new Vector3(4f, 3f, -12f)).GetBody();
+            Host.StepUntil(() => ai.currentEnemy.characterBody == pest);
+            Host.StepUntil(() => hits.Any(r => r.attacker == bee.gameObject && r.victimBody == pest));
             DamageReport spit = hits.First(r => r.attacker == bee.gameObject);
             Assert.Equal(DamageSource.Primary, spit.damageInfo.damageType.damageSource);
         }
@@ -89,7 +81,7 @@ public class MinionTests
             Vector3 stuckAt = bee.transform.position;
             Vector3 anchorPoint = hive.transform.position + (Player.corePosition - hive.transform.position) + Vector3.up * BeeBrain.anchorHeight;
             Assert.True((stuckAt - anchorPoint).magnitude > BeeBrain.stuckDistance);
-            StepUntil(() => bee.transform.position != stuckAt, 3f);
+            Host.StepUntil(() => bee.transform.position != stuckAt, 3f);
             Assert.InRange((bee.transform.position - anchorPoint).magnitude, 0f, 0.01f);
 
             // A bee without a hive is killed after two seconds.
@@ -114,15 +106,15 @@ public class MinionTests
             Settings.beeDamagePercent.Value = 1f;
             HiveController hive = Hive(new Vector3(0f, 0f, 8f));
             BaseAI ai = Bees(BeeType.Worker)[0].GetComponent<BaseAI>();
-            // A wall hides the Pest nearest to the hive; the Worker takes the visible one.
+            // A wall hides the Host.Pest nearest to the hive; the Worker takes the visible one.
             BoxCollider box = wall.AddComponent<BoxCollider>();
             box.center = new Vector3(5f, 5f, 8f);
             box.size = new Vector3(0.5f, 10f, 40f);
-            CharacterBody hidden = Game.SpawnMonster(Pest, new Vector3(8f, 3f, 8f)).GetBody();
-            CharacterBody far = Game.SpawnMonster(Pest, new Vector3(-14f, 3f, 8f)).GetBody();
-            StepUntil(() => ai.currentEnemy.characterBody == far);
+            CharacterBody hidden = Game.SpawnMonster(Host.Pest, new Vector3(8f, 3f, 8f)).GetBody();
+            CharacterBody far = Game.SpawnMonster(Host.Pest, new Vector3(-14f, 3f, 8f)).GetBody();
+            Host.StepUntil(() => ai.currentEnemy.characterBody == far);
             // A nearer visible one does not take over from the current enemy.
-            CharacterBody near = Game.SpawnMonster(Pest, new Vector3(-6f, 3f, 8f)).GetBody();
+            CharacterBody near = Game.SpawnMonster(Host.Pest, new Vector3(-6f, 3f, 8f)).GetBody();
             Game.StepSeconds(1f);
             Assert.Same(far, ai.currentEnemy.characterBody);
             // A marked enemy does, if the Worker sees it.
@@ -130,11 +122,11 @@ public class MinionTests
             Game.StepSeconds(1f);
             Assert.Same(far, ai.currentEnemy.characterBody);
             near.AddTimedBuff(HiveContent.markBuff, 60f);
-            StepUntil(() => ai.currentEnemy.characterBody == near);
+            Host.StepUntil(() => ai.currentEnemy.characterBody == near);
             // The hive's marked focus beats every other.
             far.AddTimedBuff(HiveContent.markBuff, 60f);
             hive.focusTarget = far;
-            StepUntil(() => ai.currentEnemy.characterBody == far);
+            Host.StepUntil(() => ai.currentEnemy.characterBody == far);
         }
         finally
         {
@@ -201,7 +193,7 @@ public class MinionTests
     }
 
     static CharacterMaster SummonPest() =>
-        new MasterSummon { masterPrefab = Pest, position = new Vector3(-3f, 3f, 0f), summonerBodyObject = Player.gameObject }.Perform();
+        new MasterSummon { masterPrefab = Host.Pest, position = new Vector3(-3f, 3f, 0f), summonerBodyObject = Player.gameObject }.Perform();
 
     [Fact]
     public void HiveMinionsTakeNoTeamSlots()
@@ -249,10 +241,10 @@ public class MinionTests
         {
             Settings.beeDamagePercent.Value = 1f;
             Hive(new Vector3(0f, 0f, 8f));
-            CharacterBody pest = Game.SpawnMonster(Pest, new Vector3(4f, 3f, 8f)).GetBody();
+            CharacterBody pest = Game.SpawnMonster(Host.Pest, new Vector3(4f, 3f, 8f)).GetBody();
             pest.AddTimedBuff(HiveContent.markBuff, 60f);
             int minionHits = Perf.minionHits;
-            StepUntil(() => hits.Count > 0);
+            Host.StepUntil(() => hits.Count > 0);
             // The spit counted with the mark bonus; the damage figure is its own again afterwards.
             var (info, dealt, color) = hits[0];
             Assert.Equal(info.damage * (1f + Settings.markBonusPercent.Value / 100f), dealt, 4);

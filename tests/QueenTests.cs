@@ -18,18 +18,16 @@ public class QueenTests
     // The player's own inputs: the hive on the ground ahead, then Royal Jelly.
     static HiveController PlaceHiveAndSummon()
     {
-        Game.AimAt(new Vector3(0f, 0f, 10f));
-        Game.Hold(SkillSlot.Utility, 0.2f);
+        HiveController hive = Host.PlaceHive(new Vector3(0f, 0f, 10f));
         Game.StepSeconds(1f);
         Game.Hold(SkillSlot.Special, 0.02f);
-        return HiveController.FindHive(Game.playerBody);
+        return hive;
     }
 
     // A monster that the bees cannot kill while the test looks.
     static CharacterBody Monster(Vector3 position)
     {
-        var master = Addressables.LoadAssetAsync<GameObject>("RoR2/DLC1/FlyingVermin/FlyingVerminMaster.prefab").WaitForCompletion();
-        CharacterBody body = Game.SpawnMonster(master, position).GetBody();
+        CharacterBody body = Game.SpawnMonster(Host.Pest, position).GetBody();
         Game.Step(1);
         body.healthComponent.health = 1e6f;
         return body;
@@ -100,8 +98,7 @@ public class QueenTests
             Game.Hold(SkillSlot.Special, 0.02f);
             Assert.Null(Queen());
             Assert.Equal(1, special.stock);
-            Game.AimAt(new Vector3(0f, 0f, 10f));
-            Game.Hold(SkillSlot.Utility, 0.2f);
+            Host.PlaceHive(new Vector3(0f, 0f, 10f));
             Game.StepSeconds(1f);
             BeeRide.SetRiding(Game.playerBody, true);
             try { Game.Hold(SkillSlot.Special, 0.02f); }

@@ -11,15 +11,13 @@ using Xunit;
 
 public class RideTests
 {
-    static GameObject Master(string address) => Addressables.LoadAssetAsync<GameObject>(address).WaitForCompletion();
 
     /// <summary>A run whose player has placed a hive ahead, with bees hatched and the lash ready.</summary>
     static CharacterBody StartWithBees()
     {
         Host.Load();
         Game.StartRun("Hivekeeper");
-        Game.AimAt(new Vector3(0f, 0f, 10f));
-        Game.Hold(SkillSlot.Utility, 0.2f);
+        Host.PlaceHive(new Vector3(0f, 0f, 10f));
         Game.StepSeconds(Settings.whipCooldown.Value + 1f);
         return Game.playerBody;
     }
@@ -44,7 +42,7 @@ public class RideTests
         GlobalEventManager.onServerDamageDealt += note;
         try
         {
-            var enemy = Game.SpawnMonster(Master("RoR2/DLC1/FlyingVermin/FlyingVerminMaster.prefab"), new Vector3(0f, 1f, 12f)).GetBody();
+            var enemy = Game.SpawnMonster(Host.Asset<GameObject>("RoR2/DLC1/FlyingVermin/FlyingVerminMaster.prefab"), new Vector3(0f, 1f, 12f)).GetBody();
             Game.StepSeconds(Settings.whipCooldown.Value);
             var body = Game.playerBody;
             Vector3 muzzle = body.modelLocator.modelTransform.GetComponent<ChildLocator>().FindChild("MuzzleRight").position;
@@ -78,8 +76,8 @@ public class RideTests
         try
         {
             var body = Game.playerBody;
-            var vermin = Game.SpawnMonster(Master("RoR2/DLC1/FlyingVermin/FlyingVerminMaster.prefab"), new Vector3(0f, 1f, 12f)).GetBody();
-            var vagrant = Game.SpawnMonster(Master("RoR2/Base/Vagrant/VagrantMaster.prefab"), new Vector3(0f, 5f, -12f)).GetBody();
+            var vermin = Game.SpawnMonster(Host.Asset<GameObject>("RoR2/DLC1/FlyingVermin/FlyingVerminMaster.prefab"), new Vector3(0f, 1f, 12f)).GetBody();
+            var vagrant = Game.SpawnMonster(Host.Asset<GameObject>("RoR2/Base/Vagrant/VagrantMaster.prefab"), new Vector3(0f, 5f, -12f)).GetBody();
             Game.Step(1);
             float Pull(CharacterBody victim)
             {

@@ -16,7 +16,6 @@ using Xunit;
 
 public class RunTests
 {
-    static GameObject Pest => Addressables.LoadAssetAsync<GameObject>("RoR2/DLC1/FlyingVermin/FlyingVerminMaster.prefab").WaitForCompletion();
     static string[] LogSince(int start) { lock (Host.log) return Host.log.Skip(start).ToArray(); }
 
     [Fact]
@@ -29,7 +28,7 @@ public class RunTests
         Game.StartRun("Hivekeeper");
         try
         {
-            CharacterBody player = Game.playerBody, monster = Game.SpawnMonster(Pest, new Vector3(0f, 1f, 12f)).GetBody();
+            CharacterBody player = Game.playerBody, monster = Game.SpawnMonster(Host.Pest, new Vector3(0f, 1f, 12f)).GetBody();
             // No crits, so every hit is the set percent and the monster lives through them.
             player.baseCrit = 0f;
             player.MarkAllStatsDirty();

@@ -12,7 +12,6 @@ using Xunit;
 
 public class SacrificeTests
 {
-    static GameObject Monster(string address) => Addressables.LoadAssetAsync<GameObject>(address).WaitForCompletion();
 
     /// <summary>Another player in the run, made as Game.StartRun makes the local one, with a body at the spot.</summary>
     static CharacterMaster AddPlayer(Vector3 at)
@@ -46,12 +45,11 @@ public class SacrificeTests
             CharacterMaster user = Game.player.master, ally = AddPlayer(new Vector3(-3f, 0f, 0f)), fallen = AddPlayer(new Vector3(3f, 0f, 0f));
             Game.Step(1);
             fallen.GetBody().healthComponent.Suicide();
-            Game.AimAt(new Vector3(0f, 0f, 8f));
-            Game.Hold(SkillSlot.Utility, 0.2f);
+            Host.PlaceHive(new Vector3(0f, 0f, 8f));
             Game.StepSeconds(7f);
             CharacterBody[] bees = HiveMinion.instances.Select(m => m.body).ToArray();
             Assert.NotEmpty(bees);
-            CharacterBody monster = Game.SpawnMonster(Monster("RoR2/Base/Vagrant/VagrantMaster.prefab"), new Vector3(0f, 0f, 14f)).GetBody();
+            CharacterBody monster = Game.SpawnMonster(Host.Asset<GameObject>("RoR2/Base/Vagrant/VagrantMaster.prefab"), new Vector3(0f, 0f, 14f)).GetBody();
             CharacterBody allyBody = ally.GetBody();
             allyBody.AddTimedBuff(RoR2Content.Buffs.Slow50, 30f);
             Game.Step(1);
@@ -89,7 +87,7 @@ public class SacrificeTests
         Game.StartRun("Hivekeeper");
         try
         {
-            CharacterBody monster = Game.SpawnMonster(Monster("RoR2/Base/Mage/MageMonsterMaster.prefab"), new Vector3(0f, 0f, 10f)).GetBody();
+            CharacterBody monster = Game.SpawnMonster(Host.Asset<GameObject>("RoR2/Base/Mage/MageMonsterMaster.prefab"), new Vector3(0f, 0f, 10f)).GetBody();
             Game.Step(1);
             float speed = monster.moveSpeed;
             var blast = new BlastAttack { attacker = Game.playerBody.gameObject, teamIndex = TeamIndex.Player, position = monster.corePosition, radius = 3f, baseDamage = 1f };
@@ -120,7 +118,7 @@ public class SacrificeTests
             CharacterBody body = Game.playerBody;
             GenericSkill utility = body.skillLocator.utility;
             SkillDef hiveSkill = utility.skillDef;
-            GameObject mage = Monster("RoR2/Base/Mage/MageMonsterMaster.prefab");
+            GameObject mage = Host.Asset<GameObject>("RoR2/Base/Mage/MageMonsterMaster.prefab");
             CharacterBody near = Game.SpawnMonster(mage, new Vector3(0f, 0f, 6f)).GetBody(), far = Game.SpawnMonster(mage, new Vector3(0f, 0f, 30f)).GetBody();
             Game.Step(1);
             float speed = body.moveSpeed;
