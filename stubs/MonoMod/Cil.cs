@@ -29,7 +29,6 @@ namespace MonoMod.Cil
         public ILContext Context { get; }
         public int Index { get; set; }
         public Instruction Next => Index < Context.Instrs.Count ? Context.Instrs[Index] : null;
-        public Instruction Prev => Index > 0 ? Context.Instrs[Index - 1] : null;
         public ILCursor(ILContext context) { Context = context; }
 
         /// <summary>Finds the first run of instructions at or after the cursor that match the predicates in order.</summary>

@@ -20,9 +20,6 @@ namespace RoR2
 
     public class CharacterBody : NetworkBehaviour
     {
-        [Flags]
-        public enum BodyFlags { None = 0, IgnoreFallDamage = 1, Mechanical = 2 }
-
         public static event Action<CharacterBody> onBodyStartGlobal;
         public event Action onInventoryChanged;
         public event Action<CharacterBody> onRecalculateStats;
@@ -33,7 +30,6 @@ namespace RoR2
         public Texture portraitIcon;
         public GameObject _defaultCrosshairPrefab;
         public BodyIndex bodyIndex = BodyIndex.None;
-        public BodyFlags bodyFlags;
         public float baseMaxHealth = 100f, baseRegen, baseMaxShield, baseMoveSpeed = 7f, baseAcceleration = 80f, baseJumpPower = 15f,
             baseDamage = 12f, baseAttackSpeed = 1f, baseCrit = 1f, baseArmor;
         public float levelMaxHealth = 30f, levelRegen, levelDamage = 2.4f, levelMoveSpeed, levelArmor, levelAttackSpeed;
@@ -403,7 +399,6 @@ namespace RoR2
         public struct NameTransformPair { public string name; public Transform transform; }
         public NameTransformPair[] transformPairs = new NameTransformPair[0];
         public Transform FindChild(string childName) => transformPairs.FirstOrDefault(p => p.name == childName).transform;
-        public int FindChildIndex(string childName) => Array.FindIndex(transformPairs, p => p.name == childName);
     }
 
     public class CharacterDirection : MonoBehaviour
@@ -420,7 +415,6 @@ namespace RoR2
         {
             public bool down, wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { wasDown = down; down = newState; }
         }
         public Vector3 aimOrigin, moveVector;
@@ -437,7 +431,7 @@ namespace RoR2
     public class CharacterMotor : MonoBehaviour
     {
         public struct FlightParameters { public int channeledFlightGranterCount; }
-        public struct GravityParameters { public int channeledAntiGravityGranterCount; public int environmentalAntiGravityGranterCount; }
+        public struct GravityParameters { public int channeledAntiGravityGranterCount; }
         public float mass = 100f, airControl = 0.25f;
         public Vector3 velocity, moveDirection, rootMotion;
         public bool isGrounded = true;
@@ -557,7 +551,6 @@ namespace RoR2
         public static TeamMask allButNeutral => new TeamMask { a = (byte)(0xFF & ~(1 << (int)TeamIndex.Neutral)) };
         public static TeamMask all => new TeamMask { a = 0xFF };
         public bool HasTeam(TeamIndex team) => team >= 0 && (a & (1 << (int)team)) != 0;
-        public void AddTeam(TeamIndex team) => a |= (byte)(1 << (int)team);
         public void RemoveTeam(TeamIndex team) => a &= (byte)~(1 << (int)team);
     }
 

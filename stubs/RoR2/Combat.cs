@@ -220,8 +220,6 @@ namespace RoR2
         public float scale = 1f;
         public Color32 color = Color.white;
         public GameObject rootObject;
-        public int modelChildIndex = -1;
-        public void SetNetworkedObjectReference(GameObject go) => rootObject = go;
     }
 
     public class EffectComponent : MonoBehaviour
@@ -237,8 +235,6 @@ namespace RoR2
         public enum VFXIntensity { Low, Medium, High }
         public VFXPriority vfxPriority;
         public VFXIntensity vfxIntensity;
-        public Light[] optionalLights = new Light[0];
-        public ParticleSystem[] secondaryParticleSystem = new ParticleSystem[0];
         public bool DoNotPool;
     }
 
@@ -254,7 +250,6 @@ namespace RoR2
     public class Tracer : MonoBehaviour
     {
         public float length, speed;
-        public Transform headTransform, tailTransform;
         [NonSerialized] public Vector3 startPos, endPos;
         void Start()
         {
@@ -410,7 +405,7 @@ namespace RoR2.Projectile
         }
     }
 
-    public class ProjectileNetworkTransform : MonoBehaviour { public float positionTransmitInterval = 0.03f, interpolationFactor = 1f; public bool allowClientsideCollision; }
+    public class ProjectileNetworkTransform : MonoBehaviour { public float positionTransmitInterval = 0.03f, interpolationFactor = 1f; }
 
     /// <summary>Explodes on touching the ground or a body of another team: a blast of its damage.</summary>
     public class ProjectileImpactExplosion : MonoBehaviour

@@ -111,7 +111,6 @@ namespace RoR2
             CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
             return body ? body.bodyIndex : BodyIndex.None;
         }
-        public static GameObject GetBodyPrefab(BodyIndex index) => index >= 0 && (int)index < bodyPrefabs.Count ? bodyPrefabs[(int)index] : null;
     }
 
     /// <summary>Runs callbacks once the content is in; later callbacks run at once.</summary>
@@ -163,7 +162,6 @@ namespace RoR2
     public static class ItemCatalog
     {
         public static readonly List<ItemDef> itemDefs = new List<ItemDef>();
-        public static int itemCount => itemDefs.Count;
         public static ItemDef GetItemDef(ItemIndex index) => index >= 0 && (int)index < itemDefs.Count ? itemDefs[(int)index] : null;
         public static ItemIndex FindItemIndex(string name) => itemDefs.FirstOrDefault(d => d.name == name)?.itemIndex ?? ItemIndex.None;
         public static ItemDef Add(string name, params ItemTag[] tags)
@@ -310,7 +308,7 @@ namespace RoR2
         public void Cleanse() => stunnedUntil = 0f;
     }
 
-    public class DeathRewards : MonoBehaviour { public uint goldReward, expReward; }
+    public class DeathRewards : MonoBehaviour { }
     public class RagdollController : MonoBehaviour { public MonoBehaviour[] componentsToDisableOnRagdoll = new MonoBehaviour[0]; }
     public class InteractionDriver : MonoBehaviour { }
     public class CharacterSelectSurvivorPreviewDisplayController : MonoBehaviour

@@ -110,7 +110,6 @@ namespace RoR2
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public int maxStock => skillDef ? skillDef.baseMaxStock : 0;
         public float baseRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0f;
-        public float cooldownRemaining => stock >= maxStock ? 0f : baseRechargeInterval - rechargeStopwatch;
 
         /// <summary>A body starts with every skill's full stock.</summary>
         void Awake() { baseDef = baseSkill; AssignSkill(); stock = maxStock; }
@@ -241,6 +240,5 @@ namespace RoR2.Skills
         [Serializable]
         public struct Variant { public SkillDef skillDef; public ViewablesCatalog.Node viewableNode; }
         public Variant[] variants = new Variant[0];
-        public Variant defaultVariant => variants.Length > 0 ? variants[0] : default;
     }
 }

@@ -95,9 +95,7 @@ namespace UnityEngine
 
         public int layerCount => layerStates.Length;
         public int GetLayerIndex(string layerName) => controller ? controller.layers.FindIndex(l => l.name == layerName) : -1;
-        public string GetLayerName(int layerIndex) => controller.layers[layerIndex].name;
         public float GetLayerWeight(int layerIndex) => layerStates[layerIndex].weight;
-        public void SetLayerWeight(int layerIndex, float weight) => layerStates[layerIndex].weight = weight;
         public bool HasState(int layerIndex, int stateHash) =>
             controller && layerIndex >= 0 && layerIndex < layerStates.Length && controller.layers[layerIndex].states.Any(s => StringToHash(s) == stateHash);
 
@@ -117,8 +115,6 @@ namespace UnityEngine
         public int GetInteger(string name) => GetInteger(StringToHash(name));
         public void SetInteger(int id, int value) => Set(id, value);
         public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetTrigger(string name) => SetBool(name, true);
-        public void ResetTrigger(string name) => SetBool(name, false);
 
         /// <summary>The layer if it has the state (any layer that has it for -1), else -1.</summary>
         int StateLayer(int stateHash, int layer)

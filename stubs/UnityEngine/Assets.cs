@@ -64,9 +64,7 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => floats[property] = value;
         public Texture GetTexture(string property) => textures.TryGetValue(property, out Texture t) ? t : null;
         public void SetTexture(string property, Texture value) => textures[property] = value;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     /// <summary>Pixels stored bottom row first, as the engine does.</summary>
@@ -204,10 +202,8 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public int vertexCount => verts.Length;
-        public int subMeshCount => submeshes.Count;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])value.Clone(); }
-        public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = (BoneWeight[])value.Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])poses.Clone(); set => poses = (Matrix4x4[])value.Clone(); }
 

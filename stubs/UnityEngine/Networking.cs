@@ -11,8 +11,6 @@ namespace UnityEngine.Networking
     public class NetworkBehaviour : MonoBehaviour
     {
         public bool hasAuthority => true;
-        public bool isServer => NetworkServer.active;
-        public bool isClient => true;
         public NetworkInstanceId netId => GetComponent<NetworkIdentity>() ? GetComponent<NetworkIdentity>().netId : default;
     }
 
@@ -92,7 +90,6 @@ namespace UnityEngine.Networking
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadUInt32());
-        public GameObject ReadGameObject() => NetworkServer.FindLocalObject(ReadNetworkId());
     }
 }
 
