@@ -322,7 +322,7 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
-        public bool isBullseye, isSniperTarget;
+        public bool isBullseye;
         public bool isIgnoredByFriendlyProjectiles;
         public TeamIndex teamIndex => healthComponent && healthComponent.body && healthComponent.body.teamComponent ? healthComponent.body.teamComponent.teamIndex : TeamIndex.None;
         static readonly List<HurtBox> bullseyes = new List<HurtBox>();
@@ -389,7 +389,7 @@ namespace RoR2
     public class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform, modelBaseTransform;
-        public bool normalizeToFloor, autoUpdateModelTransform = true, dontDetatchFromParent;
+        public bool normalizeToFloor;
         public float desiredModelScale = 1f;
     }
 
@@ -419,7 +419,7 @@ namespace RoR2
         }
         public Vector3 aimOrigin, moveVector;
         Vector3 aim = Vector3.forward;
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, ping;
+        public ButtonState skill1, skill2, skill3, skill4, jump;
         public Vector3 aimDirection { get => aim; set => aim = value.normalized; }
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
         public bool IsButtonDown(SkillSlot slot) => Button(slot).down;

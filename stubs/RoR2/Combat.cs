@@ -115,7 +115,7 @@ namespace RoR2
         public enum FalloffModel { None, DefaultBullet, Buckshot }
         public struct BulletHit
         {
-            public Vector3 direction, point, surfaceNormal;
+            public Vector3 direction, point;
             public float distance;
             public Collider collider;
             public HurtBox hitHurtBox;
@@ -224,7 +224,7 @@ namespace RoR2
 
     public class EffectComponent : MonoBehaviour
     {
-        public bool applyScale, parentToReferencedTransform, positionAtReferencedTransform;
+        public bool applyScale;
         public string soundName;
         [NonSerialized] public EffectData effectData;
     }

@@ -31,7 +31,7 @@ namespace RoR2
     public class SceneInfo : MonoBehaviour
     {
         public static SceneInfo instance;
-        public NodeGraph airNodes, groundNodes;
+        public NodeGraph airNodes;
         void Awake() => instance = this;
     }
 
@@ -141,7 +141,7 @@ namespace RoR2
         public BuffIndex buffIndex = BuffIndex.None;
         public Color buffColor = Color.white;
         public Sprite iconSprite;
-        public bool canStack, isDebuff, isCooldown, isHidden, ignoreGrowthNectar;
+        public bool canStack, isDebuff, isCooldown, ignoreGrowthNectar;
     }
 
     public static class BuffCatalog
