@@ -11,7 +11,6 @@ using Hivekeeper;
 using Hivekeeper.Modules;
 using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

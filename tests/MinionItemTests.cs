@@ -6,7 +6,6 @@ using Hivekeeper.Modules;
 using RoR2;
 using RoR2.Items;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 
 public class MinionItemTests

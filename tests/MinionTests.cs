@@ -7,7 +7,6 @@ using RoR2;
 using RoR2.CharacterAI;
 using RoR2.Projectile;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 
 public class MinionTests

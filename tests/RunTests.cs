@@ -11,7 +11,6 @@ using Hivekeeper.SkillStates;
 using R2API;
 using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 
 public class RunTests

@@ -6,7 +6,6 @@ using Hivekeeper.SkillStates;
 using R2API;
 using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using Xunit;
 
