@@ -11,6 +11,7 @@ using Hivekeeper;
 using Hivekeeper.Modules;
 using RoR2;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
