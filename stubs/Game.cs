@@ -42,15 +42,22 @@ public static class Game
         runObject.AddComponent<ProjectileManager>();
         runObject.AddComponent<OrbManager>();
         SurvivorDef survivor = SurvivorCatalog.survivorDefs.First(s => s.cachedName == survivorName);
+        player = AddPlayer(survivor.bodyPrefab);
+        StartStage(sceneName);
+    }
+
+    /// <summary>A player's master on the player team, for the body prefab; its body spawns on Respawn.</summary>
+    public static PlayerCharacterMasterController AddPlayer(GameObject bodyPrefab)
+    {
         var playerObject = new GameObject("PlayerMaster");
         playerObject.AddComponent<Inventory>();
         CharacterMaster master = playerObject.AddComponent<CharacterMaster>();
-        master.bodyPrefab = survivor.bodyPrefab;
+        master.bodyPrefab = bodyPrefab;
         master.teamIndex = TeamIndex.Player;
         playerObject.AddComponent<PingerController>();
-        player = playerObject.AddComponent<PlayerCharacterMasterController>();
+        PlayerCharacterMasterController controller = playerObject.AddComponent<PlayerCharacterMasterController>();
         NetworkServer.Spawn(playerObject);
-        StartStage(sceneName);
+        return controller;
     }
 
     /// <summary>A new stage: the scene's objects but the run's are gone, the player's body respawns.</summary>

@@ -6,22 +6,15 @@ using Hivekeeper.SkillStates;
 using R2API;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Networking;
 using Xunit;
 
 public class SacrificeTests
 {
 
-    /// <summary>Another player in the run, made as Game.StartRun makes the local one, with a body at the spot.</summary>
+    /// <summary>Another player in the run, made by Game.AddPlayer as the local one is, with a body at the spot.</summary>
     static CharacterMaster AddPlayer(Vector3 at)
     {
-        var go = new GameObject("PlayerMaster");
-        go.AddComponent<Inventory>();
-        CharacterMaster master = go.AddComponent<CharacterMaster>();
-        master.bodyPrefab = Game.player.master.bodyPrefab;
-        master.teamIndex = TeamIndex.Player;
-        go.AddComponent<PlayerCharacterMasterController>();
-        NetworkServer.Spawn(go);
+        CharacterMaster master = Game.AddPlayer(Game.player.master.bodyPrefab).master;
         master.Respawn(at, Quaternion.identity);
         return master;
     }
