@@ -188,12 +188,15 @@ public class HiveTests
             Host.PlaceHive(new Vector3(0f, 0f, 8f));
             Game.StepSeconds(1.5f);
             HealthComponent health = Player.healthComponent;
+            // with a shield, the Guard's barrier still follows maximum health alone
+            Player.baseMaxShield = 100f;
+            Player.RecalculateStats();
             health.health = health.fullHealth / 2f;
             float before = health.health, barrier = health.barrier;
             Host.StepUntil(() => health.health != before);
             Assert.Equal(before + health.fullHealth * Settings.nurseHealPercent.Value / 100f, health.health, 3);
             Host.StepUntil(() => health.barrier != barrier);
-            Assert.Equal(barrier + health.fullCombinedHealth * Settings.guardBarrierPercent.Value / 100f, health.barrier, 3);
+            Assert.Equal(barrier + health.fullHealth * Settings.guardBarrierPercent.Value / 100f, health.barrier, 3);
 
             // With every survivor well, the Nurse heals a hurt bee.
             health.health = health.fullHealth;

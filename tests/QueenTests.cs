@@ -90,9 +90,11 @@ public class QueenTests
     public void RoyalJellyRefusesWithoutHiveWhileRidingOrWithAQueenAndHerCountdownFollowsHer()
     {
         Host.Load();
+        Settings.queenInheritsItems.Value = false;
         Game.StartRun("Hivekeeper");
         try
         {
+            Game.player.master.inventory.GiveItem(RoR2Content.Items.Syringe, 2);
             GenericSkill special = Game.playerBody.skillLocator.special;
             Game.Hold(SkillSlot.Special, 0.02f);
             Assert.Null(Queen());
@@ -106,6 +108,8 @@ public class QueenTests
             Assert.Equal(1, special.stock);
             Game.Hold(SkillSlot.Special, 0.02f);
             CharacterBody queen = Queen().body;
+            // with "Honey Vagrant inherits items" off she holds none of the owner's
+            Assert.Equal(0, queen.inventory.GetItemCount(RoR2Content.Items.Syringe));
             special.stock = 1;
             Assert.False(special.IsReady());
             // A body that starts under the owner's master while she lives gets her remaining time.
@@ -120,13 +124,16 @@ public class QueenTests
             Assert.Equal(0, Jelly(body));
             Assert.True(body.skillLocator.special.IsReady());
         }
-        finally { Game.EndRun(); }
+        finally { Game.EndRun(); Settings.queenInheritsItems.Value = true; }
     }
 
     [Fact]
     public void HoneyVagrantFollowsHealsAndShootsThePing()
     {
         Host.Load();
+        // no Nurses, so only the aura heals
+        float nurses = Settings.nurseChance.Value;
+        Settings.nurseChance.Value = 0f;
         Game.StartRun("Hivekeeper");
         var hits = new List<DamageReport>();
         Action<DamageReport> onHit = report => { if (report.damageInfo.inflictor && report.damageInfo.inflictor.name.StartsWith("HivekeeperHoneyCannon")) hits.Add(report); };
@@ -138,6 +145,9 @@ public class QueenTests
             BaseAI ai = queen.master.GetComponent<BaseAI>();
             HealthComponent health = Game.playerBody.healthComponent;
             health.health = health.fullHealth / 2f;
+            HealthComponent far = Game.AddPlayer(Game.player.master.bodyPrefab).master.Respawn(new Vector3(40f, 0f, -20f), Quaternion.identity).healthComponent;
+            Game.Step(1);
+            far.health = far.fullHealth / 2f;
             Monster(new Vector3(10f, 0f, 10f));
             CharacterBody pinged = Monster(new Vector3(-25f, 0f, 30f));
             Game.player.pingerController.currentPing.targetGameObject = pinged.gameObject;
@@ -147,9 +157,11 @@ public class QueenTests
             Assert.Equal(Game.playerBody.damage * Settings.queenShotDamagePercent.Value / 100f, shot.GetComponent<ProjectileDamage>().damage, 3);
             while (shot) Game.Step(1);
             Assert.Contains(hits, h => h.victimBody == pinged && h.attacker == queen.gameObject);
-            // The aura: the buff on allies in range and healing each pulse.
+            // The aura: the buff on allies in range and healing each pulse, neither beyond its radius.
             Assert.True(Game.playerBody.HasBuff(HiveContent.honeyAuraBuff));
             Assert.True(health.health > health.fullHealth / 2f);
+            Assert.False(far.body.HasBuff(HiveContent.honeyAuraBuff));
+            Assert.True(far.health <= far.fullHealth / 2f);
             // Far from her anchor above the owner she is teleported to it; with the owner dead the anchor is above the hive.
             TeleportHelper.TeleportBody(Game.playerBody, new Vector3(300f, 0f, 0f));
             Game.Step(2);
@@ -161,7 +173,7 @@ public class QueenTests
             // She fights on with the owner's stored damage.
             Assert.Equal(HiveOwnerStats.Of(Game.player.master).damage * Settings.queenShotDamagePercent.Value / 100f, NextShot(queen).shot.GetComponent<ProjectileDamage>().damage, 3);
         }
-        finally { GlobalEventManager.onServerDamageDealt -= onHit; Game.EndRun(); }
+        finally { GlobalEventManager.onServerDamageDealt -= onHit; Game.EndRun(); Settings.nurseChance.Value = nurses; }
     }
 
     [Fact]

@@ -45,6 +45,10 @@ public class RideTests
             Game.StepSeconds(Settings.whipCooldown.Value);
             var body = Game.playerBody;
             Vector3 muzzle = body.modelLocator.modelTransform.GetComponent<ChildLocator>().FindChild("MuzzleRight").position;
+            // a second one behind the first on the lash's line is hit, marked and pulled too
+            Vector3 line0 = body.inputBank.aimOrigin, along = (enemy.corePosition - line0).normalized;
+            var behind = Game.SpawnMonster(Host.Pest, enemy.transform.position + along * 4f).GetBody();
+            float behindZ = behind.corePosition.z;
             Lash(enemy.corePosition);
             Ray aim = body.inputBank.GetAimRay();
             WhipContent.LashEffect effect = null;
@@ -56,11 +60,15 @@ public class RideTests
             Assert.True(Vector3.Distance(muzzle, data.start) < 0.01f && Vector3.Distance(aim.GetPoint(Settings.whipRange.Value), data.origin) < 0.01f);
             Assert.True(line.enabled && Vector3.Distance(line.GetPosition(line.positionCount - 1), data.origin) < 0.01f && Vector3.Distance(line.GetPosition(0), data.start) < 0.3f);
 
-            var info = Assert.Single(reports, r => r.victimBody == enemy).damageInfo;
-            Assert.True(info.damageType.damageSource == DamageSource.Secondary && info.damageType.damageType.Has(DamageType.Stun1s));
-            Assert.True(enemy.GetComponent<SetStateOnHurt>().stunned && enemy.HasBuff(HiveContent.markBuff));
+            foreach (var victim in new[] { enemy, behind })
+            {
+                var info = Assert.Single(reports, r => r.victimBody == victim).damageInfo;
+                Assert.True(info.damageType.damageSource == DamageSource.Secondary && info.damageType.damageType.Has(DamageType.Stun1s));
+                Assert.True(victim.GetComponent<SetStateOnHurt>().stunned && victim.HasBuff(HiveContent.markBuff));
+            }
             Game.StepSeconds(0.4f);
             Assert.True(enemy.corePosition.z < 11f, "pulled: " + enemy.corePosition);
+            Assert.True(behind.corePosition.z < behindZ - 1f, "pulled: " + behind.corePosition);
         }
         finally { GlobalEventManager.onServerDamageDealt -= note; Game.EndRun(); }
     }
@@ -196,6 +204,8 @@ public class RideTests
             body.AddTimedBuff(HiveContent.rideRestBuff, 1f);
             Assert.False(BeeRide.MayMount(body, Machine(body), hive));
 
+            // only this bee may answer the rays below
+            foreach (var other in HiveMinion.instances.OfType<BeeContent.HiveBee>().Where(m => m.body != bee).ToList()) other.body.healthComponent.Suicide();
             Vector3 origin = body.corePosition, to = bee.corePosition - origin;
             float range = Settings.whipRange.Value, angle = Settings.whipBeeAngle.Value;
             CharacterBody Find(float degrees, float reach) =>

@@ -55,6 +55,8 @@ public class SacrificeTests
             Assert.True(monster.healthComponent.health < monster.healthComponent.fullHealth);
             Assert.True(monster.HasBuff(HiveContent.markBuff) && monster.HasBuff(RoR2Content.Buffs.Entangle));
             Assert.True(fallen.GetBody().healthComponent.alive);
+            // the blast spares its user
+            Assert.True(user.GetBody().healthComponent.alive);
             Game.StepSeconds(1f);
             Assert.Equal(allyBody.healthComponent.fullHealth, allyBody.healthComponent.health);
             Assert.False(allyBody.HasBuff(RoR2Content.Buffs.Slow50));

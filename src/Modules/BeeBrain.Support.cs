@@ -21,8 +21,8 @@ namespace Hivekeeper.Modules
             // the most health.
             var survivor = FindNeediestSurvivor(master.teamIndex, hivePosition, zoneRadius, !nurse);
             if (!nurse) {
-                // With 400 combined health and 10 percent, the barrier given is 40.
-                if (survivor) survivor.healthComponent.AddBarrier(survivor.healthComponent.fullCombinedHealth * Settings.guardBarrierPercent.Value / 100f);
+                // With 400 maximum health and 10 percent, the barrier given is 40.
+                if (survivor) survivor.healthComponent.AddBarrier(survivor.healthComponent.fullHealth * Settings.guardBarrierPercent.Value / 100f);
                 return;
             }
             if (survivor) { survivor.healthComponent.HealFraction(Settings.nurseHealPercent.Value / 100f, default); return; }

@@ -617,8 +617,8 @@ namespace Hivekeeper.SkillStates
             // baseDamage is 36. At 0 percent or less the effect shows but no attack fires.
             float percent = Settings.explosionDamagePercent.Value;
             if (percent <= 0f || !characterBody) return;
-            // No falloff means full damage anywhere in the radius, and AlwaysHitSelf lets the
-            // blast reach its user as well.
+            // No falloff means full damage anywhere in the radius, and NeverHitSelf spares the
+            // blast's user.
             var attack = new BlastAttack
             {
                 attacker = gameObject, inflictor = gameObject, teamIndex = GetTeam(), position = center,
@@ -626,7 +626,7 @@ namespace Hivekeeper.SkillStates
                 procCoefficient = 1f, crit = characterBody.RollCrit(),
                 falloffModel = BlastAttack.FalloffModel.None, damageColorIndex = DamageColorIndex.Default,
                 damageType = new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility),
-                attackerFiltering = AttackerFiltering.AlwaysHitSelf
+                attackerFiltering = AttackerFiltering.NeverHitSelf
             };
             // Both modded damage types travel on every hit of the blast, where DamageAPI handlers
             // can detect them.

@@ -132,7 +132,7 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public FalloffModel falloffModel = FalloffModel.DefaultBullet;
-        public LayerMask hitMask, stopperMask;
+        public LayerMask hitMask, stopperMask = LayerIndex.world.mask | LayerIndex.entityPrecise.mask;
         public HitCallback hitCallback = defaultHitCallback;
 
         public static readonly HitCallback defaultHitCallback = DefaultHitCallback;
@@ -151,24 +151,33 @@ namespace RoR2
             return true;
         }
 
-        /// <summary>One ray per bullet: the first hurtbox it meets before the world, else the world hit.</summary>
+        /// <summary>One ray per bullet, ended by the world. A hurtbox hit ends it too when the
+        /// characters' layer is in stopperMask; else every body along the ray is hit.</summary>
         public void Fire()
         {
             var ray = new Ray(origin, aimVector);
             Physics.Raycast(ray, out RaycastHit wall, maxDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
             float limit = wall.collider || wall.distance > 0f ? wall.distance : maxDistance;
-            HurtBox best = null;
-            float bestDistance = limit;
+            var hits = new List<(float distance, HurtBox box)>();
             foreach (HurtBox h in Targets.Live())
             {
                 if (h.healthComponent.gameObject == owner || !Targets.CanHit(owner, h, AttackerFiltering.Default)) continue;
                 Bounds b = Targets.BoundsOf(h);
                 b.extents += Vector3.one * radius;
-                if (b.IntersectRay(ray, out float d, out _) && d < bestDistance) { best = h; bestDistance = d; }
+                if (b.IntersectRay(ray, out float d, out _) && d < limit) hits.Add((d, h));
             }
-            var hit = new BulletHit { direction = ray.direction, distance = bestDistance, point = ray.GetPoint(bestDistance), hitHurtBox = best,
-                entityObject = best ? best.healthComponent.gameObject : null };
-            if (best || bestDistance < maxDistance) hitCallback(this, ref hit);
+            bool stops = (stopperMask & LayerIndex.entityPrecise.mask) != 0;
+            var struck = new HashSet<HealthComponent>();
+            bool stopped = false;
+            foreach (var (d, h) in hits.OrderBy(x => x.distance))
+            {
+                if (!struck.Add(h.healthComponent)) continue;
+                var hurt = new BulletHit { direction = ray.direction, distance = d, point = ray.GetPoint(d), hitHurtBox = h, entityObject = h.healthComponent.gameObject };
+                hitCallback(this, ref hurt);
+                if (stops) { limit = d; stopped = true; break; }
+            }
+            var hit = new BulletHit { direction = ray.direction, distance = limit, point = ray.GetPoint(limit) };
+            if (!stopped && limit < maxDistance) hitCallback(this, ref hit);
             if (tracerEffectPrefab) EffectManager.SpawnEffect(tracerEffectPrefab, new EffectData { origin = hit.point, start = origin }, true);
         }
     }
