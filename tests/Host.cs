@@ -48,6 +48,14 @@ public static class Host
         return HiveController.FindHive(Game.playerBody);
     }
 
+    /// <summary>Another player in the run, made by Game.AddPlayer as the local one is, with a body at the spot.</summary>
+    public static CharacterMaster AddPlayer(Vector3 at)
+    {
+        CharacterMaster master = Game.AddPlayer(Game.player.master.bodyPrefab).master;
+        master.Respawn(at, Quaternion.identity);
+        return master;
+    }
+
     /// <summary>Steps until the condition holds, at most the seconds, and asserts it.</summary>
     public static void StepUntil(Func<bool> done, float seconds = 10f)
     {

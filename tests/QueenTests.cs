@@ -90,6 +90,7 @@ public class QueenTests
     public void RoyalJellyRefusesWithoutHiveWhileRidingOrWithAQueenAndHerCountdownFollowsHer()
     {
         Host.Load();
+        bool inherit = Settings.queenInheritsItems.Value;
         Settings.queenInheritsItems.Value = false;
         Game.StartRun("Hivekeeper");
         try
@@ -124,7 +125,7 @@ public class QueenTests
             Assert.Equal(0, Jelly(body));
             Assert.True(body.skillLocator.special.IsReady());
         }
-        finally { Game.EndRun(); Settings.queenInheritsItems.Value = true; }
+        finally { Game.EndRun(); Settings.queenInheritsItems.Value = inherit; }
     }
 
     [Fact]
@@ -145,7 +146,7 @@ public class QueenTests
             BaseAI ai = queen.master.GetComponent<BaseAI>();
             HealthComponent health = Game.playerBody.healthComponent;
             health.health = health.fullHealth / 2f;
-            HealthComponent far = Game.AddPlayer(Game.player.master.bodyPrefab).master.Respawn(new Vector3(40f, 0f, -20f), Quaternion.identity).healthComponent;
+            HealthComponent far = Host.AddPlayer(new Vector3(40f, 0f, -20f)).GetBody().healthComponent;
             Game.Step(1);
             far.health = far.fullHealth / 2f;
             Monster(new Vector3(10f, 0f, 10f));

@@ -11,14 +11,6 @@ using Xunit;
 public class SacrificeTests
 {
 
-    /// <summary>Another player in the run, made by Game.AddPlayer as the local one is, with a body at the spot.</summary>
-    static CharacterMaster AddPlayer(Vector3 at)
-    {
-        CharacterMaster master = Game.AddPlayer(Game.player.master.bodyPrefab).master;
-        master.Respawn(at, Quaternion.identity);
-        return master;
-    }
-
     /// <summary>The user's hive put down where it stands and sacrificed at once on the "Hive" machine.</summary>
     static void Sacrifice(CharacterMaster user)
     {
@@ -34,7 +26,7 @@ public class SacrificeTests
         Game.StartRun("Hivekeeper");
         try
         {
-            CharacterMaster user = Game.player.master, ally = AddPlayer(new Vector3(-3f, 0f, 0f)), fallen = AddPlayer(new Vector3(3f, 0f, 0f));
+            CharacterMaster user = Game.player.master, ally = Host.AddPlayer(new Vector3(-3f, 0f, 0f)), fallen = Host.AddPlayer(new Vector3(3f, 0f, 0f));
             Game.Step(1);
             fallen.GetBody().healthComponent.Suicide();
             Host.PlaceHive(new Vector3(0f, 0f, 8f));
@@ -151,7 +143,7 @@ public class SacrificeTests
             Settings.sacrificeReviveLockoutFactor.Value = 2f;
             Settings.explosionDamagePercent.Value = 0f;
             Settings.revivesPerPlayer.Value = 1;
-            CharacterMaster user = Game.player.master, fallen = AddPlayer(new Vector3(3f, 0f, 0f));
+            CharacterMaster user = Game.player.master, fallen = Host.AddPlayer(new Vector3(3f, 0f, 0f));
             Game.Step(1);
             SacrificeTracker tracker = SacrificeTracker.For(user);
             Sacrifice(user);
@@ -186,7 +178,7 @@ public class SacrificeTests
         int revives = Settings.revivesPerPlayer.Value;
         try
         {
-            CharacterMaster user = Game.player.master, other = AddPlayer(new Vector3(3f, 0f, 0f));
+            CharacterMaster user = Game.player.master, other = Host.AddPlayer(new Vector3(3f, 0f, 0f));
             SacrificeTracker tracker = SacrificeTracker.For(user);
             Settings.revivesPerPlayer.Value = 2;
             tracker.CountRevive(other);

@@ -168,16 +168,15 @@ namespace RoR2
             }
             bool stops = (stopperMask & LayerIndex.entityPrecise.mask) != 0;
             var struck = new HashSet<HealthComponent>();
-            bool stopped = false;
             foreach (var (d, h) in hits.OrderBy(x => x.distance))
             {
                 if (!struck.Add(h.healthComponent)) continue;
                 var hurt = new BulletHit { direction = ray.direction, distance = d, point = ray.GetPoint(d), hitHurtBox = h, entityObject = h.healthComponent.gameObject };
                 hitCallback(this, ref hurt);
-                if (stops) { limit = d; stopped = true; break; }
+                if (stops) { limit = d; break; }
             }
             var hit = new BulletHit { direction = ray.direction, distance = limit, point = ray.GetPoint(limit) };
-            if (!stopped && limit < maxDistance) hitCallback(this, ref hit);
+            if (!(stops && struck.Count > 0) && limit < maxDistance) hitCallback(this, ref hit);
             if (tracerEffectPrefab) EffectManager.SpawnEffect(tracerEffectPrefab, new EffectData { origin = hit.point, start = origin }, true);
         }
     }
