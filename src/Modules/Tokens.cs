@@ -475,7 +475,9 @@ namespace Hivekeeper.Modules
         private static int[] StartSwarm(int size)
         {
             // Starts from three zero counts and asks NextType for size bees one at a time. The
-            // roster is updated after each answer, so each call sees the bees chosen so far.
+            // roster is updated after each answer, so each call sees the bees chosen so far. Each
+            // call gets the whole size, as HiveController.SpawnBee passes the level-1 cap for
+            // every bee of this swarm; a running size would list another roster than it hatches.
             int[] roster = new int[3];
             for (int i = 0; i < size; i++) roster[(int)BeeContent.NextType(roster, size)]++;
             return roster;
