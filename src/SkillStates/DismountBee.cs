@@ -17,8 +17,8 @@ namespace Hivekeeper.SkillStates
         {
             base.OnEnter();
             if (!isAuthority) return;
-            var bee = Modules.BeeRide.BodyMachine(gameObject);
-            if (bee && bee.state is RideBee) bee.SetNextStateToMain();
+            var bodyMachine = Modules.BeeRide.BodyMachine(gameObject);
+            if (bodyMachine && bodyMachine.state is RideBee) bodyMachine.SetNextStateToMain();
             outer.SetNextStateToMain();
         }
 
