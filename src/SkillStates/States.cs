@@ -286,8 +286,8 @@ namespace Hivekeeper.SkillStates
                 }
                 // Returns the body's machine named "Hive" to main, ending whatever it was running
                 // when the ride began.
-                EntityStateMachine body = EntityStateMachine.FindByCustomName(gameObject, "Hive");
-                if (body) body.SetNextStateToMain();
+                EntityStateMachine hiveMachine = EntityStateMachine.FindByCustomName(gameObject, "Hive");
+                if (hiveMachine) hiveMachine.SetNextStateToMain();
             }
             // The server claims the bee by forcing a BeeRidden state at the ride priority. Only if
             // that interrupt is accepted does the ride count as attached, the bee's weapon machine
@@ -514,8 +514,8 @@ namespace Hivekeeper.SkillStates
             {
                 // Ends the bee's ridden state on the server, unless its machine already has a
                 // state queued.
-                if (!destroying && beeMachine && beeMachine.state is BeeRidden findCorpse
-                    && findCorpse.riderObject == gameObject && !beeMachine.HasPendingState())
+                if (!destroying && beeMachine && beeMachine.state is BeeRidden ridden
+                    && ridden.riderObject == gameObject && !beeMachine.HasPendingState())
                     beeMachine.SetNextStateToMain();
                 if (characterBody)
                 {
