@@ -298,7 +298,7 @@ namespace Hivekeeper.SkillStates
 
         public override InterruptPriority GetMinimumInterruptPriority()
         {
-            return (InterruptPriority)8;
+            return RideBee.ridePriority;
         }
     }
 }

@@ -144,7 +144,7 @@ namespace Hivekeeper.SkillStates
             var bee = BeeRide.FindBee(body, aimRay, wallDistance, Settings.whipBeeAngle.Value);
             // The mount happens only if a bee is found and the body machine accepts RideBee as an
             // interrupt; otherwise end is left unchanged.
-            if (!bee || !bodyMachine.SetInterruptState(new RideBee { beeObject = bee.gameObject }, (InterruptPriority)8)) return false;
+            if (!bee || !bodyMachine.SetInterruptState(new RideBee { beeObject = bee.gameObject }, RideBee.ridePriority)) return false;
             end = bee.corePosition;
             if (HiveContent.stingerHitEffect) EffectManager.SpawnEffect(HiveContent.stingerHitEffect, new EffectData
             {

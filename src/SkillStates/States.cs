@@ -126,7 +126,7 @@ namespace Hivekeeper.SkillStates
         /// Raw priority value used both to force the BeeRidden state onto the bee and as this
         /// state's own minimum interrupt priority.
         /// </summary>
-        private const InterruptPriority ridePriority = (InterruptPriority)8;
+        internal const InterruptPriority ridePriority = (InterruptPriority)8;
 
         /// <summary>
         /// Seconds over which the rider shrinks, the model base settles and the hurtbox moves. At 0
