@@ -107,7 +107,7 @@ namespace Hivekeeper.Modules
             int baseBees = Math.Min(Settings.baseMaxBees.Value, maxBees);
             // Each extra bee arrives this many levels after the one before; it is used both for
             // the milestone levels and for the "per level" wording.
-            int beesPerLevels = Settings.levelsPerExtraBee.Value;
+            int levelsPerBee = Settings.levelsPerExtraBee.Value;
             // The starting roster, with counts indexed by BeeType cast to int. The loop below
             // clones it and keeps adding to it.
             int[] start = StartSwarm(baseBees);
@@ -117,7 +117,7 @@ namespace Hivekeeper.Modules
             string damage_ = N(Settings.beeDamagePercent.Value);
 
             float nurseHealing = Settings.nurseHealPercent.Value;
-            float nurseDamage = Settings.nurseBeeHealPercent.Value;
+            float nurseBeeHealing = Settings.nurseBeeHealPercent.Value;
             string nurseInterval = N(Settings.nurseInterval.Value);
 
             float guardShield = Settings.guardBarrierPercent.Value;
@@ -208,7 +208,7 @@ namespace Hivekeeper.Modules
                     // The level at which bee number pending joins. With baseBees 3 and
                     // levelsPerExtraBee 2, the fourth bee shows level 3 and the fifth shows level
                     // 5.
-                    string level = N(1 + (pending - baseBees) * beesPerLevels);
+                    string level = N(1 + (pending - baseBees) * levelsPerBee);
                     // Any result that is neither Nurse nor Worker is labelled as a Guard.
                     steps.Add((next == BeeType.Nurse ? "a Nurse" : next == BeeType.Worker ? "a Worker" : "a Guard") + " at level " + level);
                     stepsDe.Add((next == BeeType.Nurse ? "eine Ammenbiene" : next == BeeType.Worker ? "eine Arbeiterin" : "eine Wächterin") + " ab Level " + level);
@@ -232,11 +232,11 @@ namespace Hivekeeper.Modules
                     // With levelsPerExtraBee 3 and a cap of 10 this reads ", plus one more for
                     // every 3 levels (up to 10: ...)". The colon and list are left out when the
                     // full swarm has only one kind.
-                    milestones = ", plus one more " + (beesPerLevels == 1 ? "per level" : "for every " + N(beesPerLevels) + " levels") + " (up to " + N(maxBees) +
+                    milestones = ", plus one more " + (levelsPerBee == 1 ? "per level" : "for every " + N(levelsPerBee) + " levels") + " (up to " + N(maxBees) +
                                  (ownList.Length > 0 ? ": " + ownList : "") + ")";
                     // The German sentence is ordered differently from the English one, with the
                     // rate phrase first and "kommt eine dazu" after it.
-                    milestonesDe = ", " + (beesPerLevels == 1 ? "mit jedem Level" : "alle " + N(beesPerLevels) + " Level") + " kommt eine dazu (bis zu " + N(maxBees) +
+                    milestonesDe = ", " + (levelsPerBee == 1 ? "mit jedem Level" : "alle " + N(levelsPerBee) + " Level") + " kommt eine dazu (bis zu " + N(maxBees) +
                                    (ownListDe.Length > 0 ? ": " + ownListDe : "") + ")";
                 }
             }
@@ -272,7 +272,7 @@ namespace Hivekeeper.Modules
             Add("KEYWORD_BEES", keywordName + "Bees" + end + keywordText +
                 "<style=cIsDamage>Workers</style> attack for <style=cIsDamage>" + damage_ + "% damage</style>." +
                 (nursesWork ? " <style=cIsHealing>Nurses</style> heal survivors near the Hive for " + N(nurseHealing) + "% of their health every " + nurseInterval + " seconds" +
-                               (nurseDamage > 0f ? ", and hurt bees when no survivor needs it" : "") + "." : "") +
+                               (nurseBeeHealing > 0f ? ", and hurt bees when no survivor needs it" : "") + "." : "") +
                 (guardsWork ? " <style=cIsUtility>Guards</style> give them " + N(guardShield) + "% barrier every " + guardInterval + " seconds." : "") +
                 " Bees stay within " + leash + " m of the Hive and are lost when it is sacrificed." +
                 (hiveSurvives ? " If you die, the Hive stays and its bees fight on." : "") + end,
@@ -280,7 +280,7 @@ namespace Hivekeeper.Modules
                 keywordName + "Bienen" + end + keywordText +
                 "<style=cIsDamage>Arbeiterinnen</style> greifen für <style=cIsDamage>" + damage_ + "% Schaden</style> an." +
                 (nursesWork ? " <style=cIsHealing>Ammenbienen</style> heilen Überlebende beim Stock alle " + nurseInterval + " Sekunden um " + N(nurseHealing) + "% ihres Lebens" +
-                               (nurseDamage > 0f ? ", und verletzte Bienen, wenn kein Überlebender Heilung braucht" : "") + "." : "") +
+                               (nurseBeeHealing > 0f ? ", und verletzte Bienen, wenn kein Überlebender Heilung braucht" : "") + "." : "") +
                 (guardsWork ? " <style=cIsUtility>Wächterinnen</style> geben ihnen alle " + guardInterval + " Sekunden " + N(guardShield) + "% Barriere." : "") +
                 " Bienen bleiben im Umkreis von " + leash + " m um den Stock und gehen verloren, wenn er geopfert wird." +
                 (hiveSurvives ? " Stirbst du, bleibt der Stock stehen und seine Bienen kämpfen weiter." : "") + end);
