@@ -93,7 +93,7 @@ namespace Hivekeeper.Modules
             float reviveLockout = lockout * Math.Max(1f, Settings.sacrificeReviveLockoutFactor.Value);
             // Used below to choose between the full-heal, percentage-heal and cleanse-only
             // wordings.
-            float healing_ = Settings.sacrificeHealPercent.Value;
+            float sacrificeHeal = Settings.sacrificeHealPercent.Value;
 
             // A value of zero or less removes the revive clause and the longer lockout note.
             int revives = Settings.revivesPerPlayer.Value;
@@ -114,7 +114,7 @@ namespace Hivekeeper.Modules
 
             string leash = N(Settings.leashRadius.Value);
 
-            string damage_ = N(Settings.beeDamagePercent.Value);
+            string workerDamage = N(Settings.beeDamagePercent.Value);
 
             float nurseHealing = Settings.nurseHealPercent.Value;
             float nurseBeeHealing = Settings.nurseBeeHealPercent.Value;
@@ -270,7 +270,7 @@ namespace Hivekeeper.Modules
             // bees and the note that the Hive survives death each appear only when their setting
             // is active.
             Add("KEYWORD_BEES", keywordName + "Bees" + end + keywordText +
-                "<style=cIsDamage>Workers</style> attack for <style=cIsDamage>" + damage_ + "% damage</style>." +
+                "<style=cIsDamage>Workers</style> attack for <style=cIsDamage>" + workerDamage + "% damage</style>." +
                 (nursesWork ? " <style=cIsHealing>Nurses</style> heal survivors near the Hive for " + N(nurseHealing) + "% of their health every " + nurseInterval + " seconds" +
                                (nurseBeeHealing > 0f ? ", and hurt bees when no survivor needs it" : "") + "." : "") +
                 (guardsWork ? " <style=cIsUtility>Guards</style> give them " + N(guardShield) + "% barrier every " + guardInterval + " seconds." : "") +
@@ -278,7 +278,7 @@ namespace Hivekeeper.Modules
                 (hiveSurvives ? " If you die, the Hive stays and its bees fight on." : "") + end,
 
                 keywordName + "Bienen" + end + keywordText +
-                "<style=cIsDamage>Arbeiterinnen</style> greifen für <style=cIsDamage>" + damage_ + "% Schaden</style> an." +
+                "<style=cIsDamage>Arbeiterinnen</style> greifen für <style=cIsDamage>" + workerDamage + "% Schaden</style> an." +
                 (nursesWork ? " <style=cIsHealing>Ammenbienen</style> heilen Überlebende beim Stock alle " + nurseInterval + " Sekunden um " + N(nurseHealing) + "% ihres Lebens" +
                                (nurseBeeHealing > 0f ? ", und verletzte Bienen, wenn kein Überlebender Heilung braucht" : "") + "." : "") +
                 (guardsWork ? " <style=cIsUtility>Wächterinnen</style> geben ihnen alle " + guardInterval + " Sekunden " + N(guardShield) + "% Barriere." : "") +
@@ -287,13 +287,13 @@ namespace Hivekeeper.Modules
 
             //the Sacrifice tooltip, assembled from whichever of healing and revives is actually active, so every
             //combination of sacrificeHealPercent and revivesPerPlayer reads as a true statement
-            string sacrificedHealing = healing_ >= 100f ? "<style=cIsHealing>Fully heals</style> and cleanses all survivors"
-                                     : healing_ > 0f ? "Heals all survivors for <style=cIsHealing>" + N(healing_) + "% of their health</style> and cleanses them"
+            string sacrificedHealing = sacrificeHeal >= 100f ? "<style=cIsHealing>Fully heals</style> and cleanses all survivors"
+                                     : sacrificeHeal > 0f ? "Heals all survivors for <style=cIsHealing>" + N(sacrificeHeal) + "% of their health</style> and cleanses them"
                                      : "Cleanses all survivors";
             // Same three levels as the English text. 100 or more reads as a full heal, a positive
             // value names the percentage, and anything else leaves only the cleanse.
-            string sacrificedHealingDe = healing_ >= 100f ? "<style=cIsHealing>Heilt alle Überlebenden vollständig</style> und befreit sie von negativen Effekten"
-                                       : healing_ > 0f ? "Heilt alle Überlebenden um <style=cIsHealing>" + N(healing_) + "% ihres Lebens</style> und befreit sie von negativen Effekten"
+            string sacrificedHealingDe = sacrificeHeal >= 100f ? "<style=cIsHealing>Heilt alle Überlebenden vollständig</style> und befreit sie von negativen Effekten"
+                                       : sacrificeHeal > 0f ? "Heilt alle Überlebenden um <style=cIsHealing>" + N(sacrificeHeal) + "% ihres Lebens</style> und befreit sie von negativen Effekten"
                                        : "Befreit alle Überlebenden von negativen Effekten";
 
             // Left empty when revives are off, so the Sacrifice sentence then ends straight after
