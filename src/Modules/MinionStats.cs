@@ -25,9 +25,9 @@ namespace Hivekeeper.Modules
 	internal static class MinionStats
 	{
 		// Body indices of the minion kinds, resolved once the body catalog is available.
-		internal static BodyIndex beeIndex0 = (BodyIndex)(-1);
-		internal static BodyIndex beeIndex1 = (BodyIndex)(-1);
-		internal static BodyIndex beeIndex2 = (BodyIndex)(-1);
+		internal static BodyIndex workerIndex = (BodyIndex)(-1);
+		internal static BodyIndex nurseIndex = (BodyIndex)(-1);
+		internal static BodyIndex guardIndex = (BodyIndex)(-1);
 		internal static BodyIndex queenIndex = (BodyIndex)(-1);
 		internal static bool indexReady;
 
@@ -83,15 +83,15 @@ namespace Hivekeeper.Modules
 		{
 			try
 			{
-				beeIndex0 = IndexOf(BeeContent.bodies[0]);
-				beeIndex1 = IndexOf(BeeContent.bodies[1]);
-				beeIndex2 = IndexOf(BeeContent.bodies[2]);
+				workerIndex = IndexOf(BeeContent.bodies[0]);
+				nurseIndex = IndexOf(BeeContent.bodies[1]);
+				guardIndex = IndexOf(BeeContent.bodies[2]);
 				queenIndex = IndexOf(QueenContent.queenBody);
 				// Indexed counts an absent prefab as ready, so missing content does not force the
 				// slow path, but a present prefab without an index does.
-				indexReady = Indexed(BeeContent.bodies[0], beeIndex0)
-						  && Indexed(BeeContent.bodies[1], beeIndex1)
-						  && Indexed(BeeContent.bodies[2], beeIndex2)
+				indexReady = Indexed(BeeContent.bodies[0], workerIndex)
+						  && Indexed(BeeContent.bodies[1], nurseIndex)
+						  && Indexed(BeeContent.bodies[2], guardIndex)
 						  && Indexed(QueenContent.queenBody, queenIndex);
 				if (!indexReady)
 					HivekeeperPlugin.Log.LogWarning(
@@ -119,12 +119,12 @@ namespace Hivekeeper.Modules
 		{
 			// The -1 test stops unresolved slots, which also hold -1, from matching a body whose
 			// index is -1.
-			return index != (BodyIndex)(-1) && (index == beeIndex0 || index == beeIndex1 || index == beeIndex2 || index == queenIndex);
+			return index != (BodyIndex)(-1) && (index == workerIndex || index == nurseIndex || index == guardIndex || index == queenIndex);
 		}
 
 		internal static bool IsBeeBody(BodyIndex index)
 		{
-			return index != (BodyIndex)(-1) && (index == beeIndex0 || index == beeIndex1 || index == beeIndex2);
+			return index != (BodyIndex)(-1) && (index == workerIndex || index == nurseIndex || index == guardIndex);
 		}
 
 		// The owner's attack-speed scaling relative to its live base cadence. Dividing by

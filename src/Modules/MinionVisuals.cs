@@ -91,7 +91,7 @@ namespace Hivekeeper.Modules
         private static bool IsSupportBee(CharacterBody body)
         {
             if (MinionStats.indexReady)
-                return body.bodyIndex == MinionStats.beeIndex1 || body.bodyIndex == MinionStats.beeIndex2;
+                return body.bodyIndex == MinionStats.nurseIndex || body.bodyIndex == MinionStats.guardIndex;
 
             BeeContent.HiveBee bee = body.GetComponent<BeeContent.HiveBee>();
             return bee && bee.type != BeeType.Worker;
