@@ -25,10 +25,10 @@ namespace Hivekeeper.Modules
 	internal static class MinionStats
 	{
 		// Body indices of the minion kinds, resolved once the body catalog is available.
-		internal static BodyIndex workerIndex = (BodyIndex)(-1);
-		internal static BodyIndex nurseIndex = (BodyIndex)(-1);
-		internal static BodyIndex guardIndex = (BodyIndex)(-1);
-		internal static BodyIndex queenIndex = (BodyIndex)(-1);
+		internal static BodyIndex workerIndex = BodyIndex.None;
+		internal static BodyIndex nurseIndex = BodyIndex.None;
+		internal static BodyIndex guardIndex = BodyIndex.None;
+		internal static BodyIndex queenIndex = BodyIndex.None;
 		internal static bool indexReady;
 
 		// Worker attack-speed limiting: the spit damage is scaled so the capped cadence
@@ -107,24 +107,24 @@ namespace Hivekeeper.Modules
 
 		private static BodyIndex IndexOf(GameObject bodyPrefab)
 		{
-			return bodyPrefab ? BodyCatalog.FindBodyIndex(bodyPrefab) : (BodyIndex)(-1);
+			return bodyPrefab ? BodyCatalog.FindBodyIndex(bodyPrefab) : BodyIndex.None;
 		}
 
 		private static bool Indexed(GameObject bodyPrefab, BodyIndex index)
 		{
-			return !bodyPrefab || index != (BodyIndex)(-1);
+			return !bodyPrefab || index != BodyIndex.None;
 		}
 
 		internal static bool IsMinionBody(BodyIndex index)
 		{
 			// The -1 test stops unresolved slots, which also hold -1, from matching a body whose
 			// index is -1.
-			return index != (BodyIndex)(-1) && (index == workerIndex || index == nurseIndex || index == guardIndex || index == queenIndex);
+			return index != BodyIndex.None && (index == workerIndex || index == nurseIndex || index == guardIndex || index == queenIndex);
 		}
 
 		internal static bool IsBeeBody(BodyIndex index)
 		{
-			return index != (BodyIndex)(-1) && (index == workerIndex || index == nurseIndex || index == guardIndex);
+			return index != BodyIndex.None && (index == workerIndex || index == nurseIndex || index == guardIndex);
 		}
 
 		// The owner's attack-speed scaling relative to its live base cadence. Dividing by
