@@ -175,7 +175,7 @@ namespace Hivekeeper.Modules
                         // ratio of steps per tick rather than by slowFactor. With 0.02 s steps, a
                         // 0.25 s interval takes 13 steps and a 2 s interval about 100, which gives
                         // a ratio of about 7.7.
-                        float ratio = slow ? (float)StepsPerTick(interval) / (float)StepsPerTick(storm.interval0) : 1f;
+                        float ratio = slow ? (float)StepsPerTick(interval) / StepsPerTick(storm.interval0) : 1f;
                         aura.baseIcicleAttackInterval = interval;
                         aura.icicleDamageCoefficientPerTick = storm.coefficient0 * ratio;
                         aura.icicleDamageCoefficientPerTickPerIcicle = storm.coefficientPerIcicle0 * ratio;
