@@ -88,11 +88,11 @@ internal static class QueenContent
         queenBody.AddComponent<HoneyAura>();
         queenBody.AddComponent<QueenAttack>();
 
-        const string gpIndicatorAddress = "RoR2/Base/NearbyDamageBonus/NearbyDamageBonusIndicator.prefab";
-        var gpIndicator = Addressables.LoadAssetAsync<GameObject>(gpIndicatorAddress).WaitForCompletion();
-        if (gpIndicator)
+        const string focusCrystalIndicatorAddress = "RoR2/Base/NearbyDamageBonus/NearbyDamageBonusIndicator.prefab";
+        var focusCrystalIndicator = Addressables.LoadAssetAsync<GameObject>(focusCrystalIndicatorAddress).WaitForCompletion();
+        if (focusCrystalIndicator)
         {
-            auraIndicator = PrefabAPI.InstantiateClone(gpIndicator, "HivekeeperHoneyAuraIndicator");
+            auraIndicator = PrefabAPI.InstantiateClone(focusCrystalIndicator, "HivekeeperHoneyAuraIndicator");
             Recolor.honey.ShiftHierarchy(auraIndicator);
 
             auraIndicator.transform.localScale *= Settings.auraRadius.Value / indicatorSourceRadius;
