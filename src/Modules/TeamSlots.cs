@@ -70,11 +70,11 @@ namespace Hivekeeper.Modules
         {
             try
             {
-                MethodInfo seen = typeof(TeamSlots).GetMethod("MembersCounted", BindingFlags.Public | BindingFlags.Static);
+                MethodInfo membersCounted = typeof(TeamSlots).GetMethod("MembersCounted", BindingFlags.Public | BindingFlags.Static);
                 ILCursor cursor = new ILCursor(il);
                 // Only the first GetTeamMembers(...).Count in the method is patched; the lookup
                 // uses public static flags, so MembersCounted must stay public.
-                if (seen == null || !cursor.TryGotoNext(MoveType.After,
+                if (membersCounted == null || !cursor.TryGotoNext(MoveType.After,
                         x => x.MatchCall(typeof(TeamComponent), "GetTeamMembers"),
                         x => x.MatchCallvirt(out MethodReference get) && get.Name == "get_Count"))
                 {
@@ -82,7 +82,7 @@ namespace Hivekeeper.Modules
                     // On failure the method is left unpatched.
                     return;
                 }
-                MethodReference hook = il.Import(seen);
+                MethodReference hook = il.Import(membersCounted);
                 // The count is already on the stack; pushing the body makes it the second
                 // argument, and the returned int takes the count's place.
                 cursor.Emit(OpCodes.Ldarg_0);
