@@ -41,7 +41,7 @@ namespace Hivekeeper.Modules
             // Two seconds scaled down by attack speed, plus the recharge interval and one physics
             // step. Attack speed is floored at 0.01, so zero or a negative value cannot divide by
             // zero. At attack speed 2 the cycle is 1 + 0.3 s plus one fixed step.
-            return 2f / Mathf.Max(attackSpeed, 0.01f) + spitRechargeInterval + Time.fixedDeltaTime;
+            return spitBaseDuration / Mathf.Max(attackSpeed, 0.01f) + spitRechargeInterval + Time.fixedDeltaTime;
         }
 
         /// <summary>
