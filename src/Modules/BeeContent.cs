@@ -116,8 +116,8 @@ namespace Hivekeeper.Modules
             GameObject body = PrefabAPI.InstantiateClone(sourceBody, "Hivekeeper" + name + "BeeBody");
 
             // Every expansion requirement component the source carries is removed from the clone.
-            foreach (RoR2.ExpansionManagement.ExpansionRequirementComponent claim in body.GetComponents<RoR2.ExpansionManagement.ExpansionRequirementComponent>())
-                UnityEngine.Object.DestroyImmediate(claim);
+            foreach (RoR2.ExpansionManagement.ExpansionRequirementComponent requirement in body.GetComponents<RoR2.ExpansionManagement.ExpansionRequirementComponent>())
+                UnityEngine.Object.DestroyImmediate(requirement);
 
             InteractionDriver vanillaDriver = body.GetComponent<InteractionDriver>();
             if (vanillaDriver) UnityEngine.Object.DestroyImmediate(vanillaDriver);
@@ -128,13 +128,13 @@ namespace Hivekeeper.Modules
                 net.interpolationFactor = 2f;
             }
 
-            CharacterBody component = body.GetComponent<CharacterBody>();
-            component.baseMoveSpeed = flightSpeed;
+            CharacterBody characterBody = body.GetComponent<CharacterBody>();
+            characterBody.baseMoveSpeed = flightSpeed;
             // The name token is built per role in upper case, e.g. Nurse gives
             // HIVEKEEPER_BEE_NURSE_NAME.
-            component.baseNameToken = "HIVEKEEPER_BEE_" + name.ToUpperInvariant() + "_NAME";
+            characterBody.baseNameToken = "HIVEKEEPER_BEE_" + name.ToUpperInvariant() + "_NAME";
             // The portrait is swapped for a recolored texture only when the source has one.
-            if (component.portraitIcon) component.portraitIcon = recolor.ShiftTexture(component.portraitIcon);
+            if (characterBody.portraitIcon) characterBody.portraitIcon = recolor.ShiftTexture(characterBody.portraitIcon);
 
             // FindBee and CanRide look for this HiveBee marker to tell bees from other minions.
             body.AddComponent<HiveBee>().type = type;
