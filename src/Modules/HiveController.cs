@@ -155,7 +155,7 @@ namespace Hivekeeper.Modules {
             // Twice the new owner's leash radius, falling back to this hive's last radius.
             // Example: a radius of 30 sends bees farther than 60 from the new hive back to its
             // top.
-            float sleeve = 2f * (ownerMaster ? BeeContent.LeashRadius(ownerMaster.inventory) : leashRadius);
+            float maxDistance = 2f * (ownerMaster ? BeeContent.LeashRadius(ownerMaster.inventory) : leashRadius);
             foreach (CharacterMaster bee in bees) {
                 if (!bee) continue;
                 BeeBrain brain = bee.GetComponent<BeeBrain>();
@@ -163,7 +163,7 @@ namespace Hivekeeper.Modules {
                 newHive.bees.Add(bee);
                 CharacterBody body = bee.GetBody();
                 if (Settings.beesReemerge.Value && body && !BeeRide.IsRidden(body)
-                    && (body.corePosition - newHive.transform.position).sqrMagnitude > sleeve * sleeve) {
+                    && (body.corePosition - newHive.transform.position).sqrMagnitude > maxDistance * maxDistance) {
                     // Far-off bees re-emerge from the new hive's top.
                     Vector3 spot = UnityEngine.Random.insideUnitSphere * 2f;
                     // Flipping y keeps the offset in the upper half-sphere, so a bee never lands
@@ -267,7 +267,7 @@ namespace Hivekeeper.Modules {
 
             Inventory ownerInventory = ownerMaster.inventory;
             // The timestamps measure how long Perform took, for the performance counters.
-            long planStamp = System.Diagnostics.Stopwatch.GetTimestamp();
+            long summonStart = System.Diagnostics.Stopwatch.GetTimestamp();
             MasterSummon summon = new MasterSummon {
                 masterPrefab = prefab,
                 position = topPosition,
@@ -287,10 +287,10 @@ namespace Hivekeeper.Modules {
             };
             CharacterMaster spawned = summon.Perform();
 
-            long planTicks = System.Diagnostics.Stopwatch.GetTimestamp() - planStamp;
+            long summonTicks = System.Diagnostics.Stopwatch.GetTimestamp() - summonStart;
             // A failed summon adds nothing to the list, and its spawn time is still spent.
-            if (!spawned) { Perf.Started(planTicks); return; }
-            Perf.Hatch(planTicks);
+            if (!spawned) { Perf.Started(summonTicks); return; }
+            Perf.Hatch(summonTicks);
 
             bees.Add(spawned);
             BeeBrain spawnedBrain = spawned.GetComponent<BeeBrain>();
