@@ -18,14 +18,14 @@ namespace Hivekeeper.Modules
     /// </summary>
     internal static class Guard
     {
-        private static readonly int[] stageFailures = new int[22];
-        private static readonly int[] kindsLogged = new int[22];
+        private static readonly int[] stageFailures = new int[(int)PerfSite.Count];
+        private static readonly int[] kindsLogged = new int[(int)PerfSite.Count];
         /// <summary>
         /// Flat arrays with slot s * kindsPerSite + k for the k-th kind recorded at site s.
         /// </summary>
-        private static readonly string[] kindMember = new string[22 * kindsPerSite];
-        private static readonly int[] kindLine = new int[22 * kindsPerSite];
-        private static readonly Type[] kindType = new Type[22 * kindsPerSite];
+        private static readonly string[] kindMember = new string[(int)PerfSite.Count * kindsPerSite];
+        private static readonly int[] kindLine = new int[(int)PerfSite.Count * kindsPerSite];
+        private static readonly Type[] kindType = new Type[(int)PerfSite.Count * kindsPerSite];
 
         private const int kindsPerSite = 3;
 

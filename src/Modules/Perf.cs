@@ -31,7 +31,7 @@ namespace Hivekeeper.Modules
         /// <summary>
         /// One slot per PerfSite value, indexed by casting the site.
         /// </summary>
-        internal static readonly long[] siteTicks = new long[22];
+        internal static readonly long[] siteTicks = new long[(int)PerfSite.Count];
         internal static long frameTicks;
         /// <summary>
         /// Spawn ticks reported during the current outermost entry.
