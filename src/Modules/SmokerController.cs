@@ -147,7 +147,7 @@ namespace Hivekeeper.Modules
             if (!SmokerContent.cloudEffect) return;
             // A radius of 12 gives scale 1 and a radius of 6 gives 0.5; the final true transmits
             // the effect.
-            EffectManager.SpawnEffect(SmokerContent.cloudEffect, new EffectData { origin = transform.position, scale = radius / 12f }, true);
+            EffectManager.SpawnEffect(SmokerContent.cloudEffect, new EffectData { origin = transform.position, scale = radius / SmokerContent.effectRadius }, true);
         }
 
         private void SlowEnemies()
