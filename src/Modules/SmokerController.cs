@@ -31,12 +31,12 @@ namespace Hivekeeper.Modules
         {
             body = GetComponent<CharacterBody>();
             skillLocator = GetComponent<SkillLocator>();
-            if ((bool)body) body.onRecalculateStats += OnRecalculateStats;
+            if (body) body.onRecalculateStats += OnRecalculateStats;
         }
 
         private void OnDestroy()
         {
-            if ((bool)body) body.onRecalculateStats -= OnRecalculateStats;
+            if (body) body.onRecalculateStats -= OnRecalculateStats;
             // Removes the override if the component goes away while the buff is still on.
             SetSmoker(false);
         }
@@ -45,7 +45,7 @@ namespace Hivekeeper.Modules
         {
             try
             {
-                bool want = (bool)body && (bool)HiveContent.hiveLockoutBuff && body.HasBuff(HiveContent.hiveLockoutBuff);
+                bool want = body && HiveContent.hiveLockoutBuff && body.HasBuff(HiveContent.hiveLockoutBuff);
                 // Acting only on a change means each buff gain or loss sets or unsets the override
                 // once.
                 if (want != overridden) SetSmoker(want);
