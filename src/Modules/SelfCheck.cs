@@ -100,16 +100,16 @@ namespace Hivekeeper.Modules
                 // "2 of 40 checks failed".
                 List<string> missing = new List<string>();
                 int checks = Run(missing);
-                int hive;
-                int count;
+                int mounted;
+                int saddles;
                 // Only the second count is used here: any value above zero adds " with saddle" to
                 // the summary.
-                BeeContent.CountMounts(out hive, out count);
+                BeeContent.CountMounts(out mounted, out saddles);
                 // Example: own models everywhere, saddles present, and legs on with one running
                 // give "models: Hivekeeper own, bees own with saddle, hive own; legs on (1
                 // running)".
                 string config = "models: Hivekeeper " + Look(HivekeeperSurvivor.usesCustomModel)
-                    + ", bees " + Look(BeeContent.usesCustomModel) + (count > 0 ? " with saddle" : "")
+                    + ", bees " + Look(BeeContent.usesCustomModel) + (saddles > 0 ? " with saddle" : "")
                     + ", hive " + Look(HivePrefab.usesCustomModel)
                     + "; legs " + LegsState()
                     + (HivekeeperSurvivor.capePhysicsOff ? "; cape physics off" : "");
@@ -195,8 +195,8 @@ namespace Hivekeeper.Modules
             if (!BeeRide.Seat(GetComponent<CharacterBody>()))
                 missing.Add("bee seat under the ModelBase");
             int mounted;
-            int bones;
-            BeeContent.CountMounts(out mounted, out bones);
+            int saddles;
+            BeeContent.CountMounts(out mounted, out saddles);
             checks++;
             // Every bee body must carry a mount; for example 2 mounts for 3 bodies fails.
             if (mounted < BeeContent.bodies.Length)
@@ -206,7 +206,7 @@ namespace Hivekeeper.Modules
             if (BeeContent.usesCustomModel && BeeContent.SaddleFilesExist)
             {
                 checks++;
-                if (bones < BeeContent.bodies.Length)
+                if (saddles < BeeContent.bodies.Length)
                     missing.Add("bee saddle");
             }
             checks++;
