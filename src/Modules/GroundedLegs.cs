@@ -269,7 +269,7 @@ namespace Hivekeeper.Modules
         /// </summary>
         private readonly Leg[] legs = { new Leg(), new Leg() };
         /// <summary>
-        /// The model's vertical world scale, floored at 0.001 so the W2M division never reaches
+        /// The model's vertical world scale, floored at 0.001 so the WorldToModel division never reaches
         /// zero.
         /// </summary>
         private float frameScale = 1f;
@@ -320,8 +320,8 @@ namespace Hivekeeper.Modules
         }
 
         // Conversions between world space and the model frame of the movement transform.
-        private Vector3 W2M(Vector3 world) => Quaternion.Inverse(frameRot) * (world - framePos) / frameScale;
-        private Vector3 M2W(Vector3 model) => framePos + frameRot * (model * frameScale);
+        private Vector3 WorldToModel(Vector3 world) => Quaternion.Inverse(frameRot) * (world - framePos) / frameScale;
+        private Vector3 ModelToWorld(Vector3 model) => framePos + frameRot * (model * frameScale);
 
         /// <summary>
         /// One frame of the whole solve. Order matters: capture the animated pose, measure motion,
@@ -366,7 +366,7 @@ namespace Hivekeeper.Modules
             frameScale = Mathf.Max(0.001f, t.lossyScale.y);
             // Ground height in model space comes from the body's foot position, or the
             // per-instance fallback without a body.
-            float groundY = hasBody ? W2M(body.footPosition).y : groundYNoBody;
+            float groundY = hasBody ? WorldToModel(body.footPosition).y : groundYNoBody;
             if (!Finite(framePos) || !Finite(frameRot) || !IsFinite(frameScale) || !IsFinite(groundY)) { NonFinite(); return; }
             if (dt > 0f)
             {
@@ -806,11 +806,11 @@ namespace Hivekeeper.Modules
                 // A zero contact is the reset state, so a fresh anchor starts at home; otherwise
                 // it starts from the current contact, laid on the ground plus its offset.
                 var anchorM = leg.contact == Vector3.zero ? home : new Vector3(leg.contact.x, groundY + leg.groundOff, leg.contact.z);
-                leg.anchorW = M2W(anchorM);
+                leg.anchorW = ModelToWorld(anchorM);
                 leg.anchorYawW = heading + (leg.yaw == 0f ? yawHome : leg.yaw);
                 leg.anchored = true;
             }
-            var anchorMNow = W2M(leg.anchorW);
+            var anchorMNow = WorldToModel(leg.anchorW);
             // Anchor yaw converted back to model space relative to the current heading.
             float yawMem = Mathf.DeltaAngle(heading, leg.anchorYawW);
             var other = legs[0] == leg ? legs[1] : legs[0];
@@ -839,9 +839,9 @@ namespace Hivekeeper.Modules
                     var settleM = home;
                     // At the end of a step the foot settles on raycast ground within ±0.35 of
                     // groundY, or at home height.
-                    if (rayGround && RayGround(M2W(home), out var hitY))
+                    if (rayGround && RayGround(ModelToWorld(home), out var hitY))
                         settleM.y = Mathf.Clamp(hitY, groundY - 0.35f, groundY + 0.35f);
-                    leg.anchorW = M2W(settleM); leg.anchorYawW = heading + yawHome;
+                    leg.anchorW = ModelToWorld(settleM); leg.anchorYawW = heading + yawHome;
                     leg.stepping = false;
                 }
             }
@@ -904,7 +904,7 @@ namespace Hivekeeper.Modules
                 // the last target.
                 leg.rayTimer = 0.1f;
                 // The hit height relative to groundY is clamped to ±0.35; a miss targets zero.
-                leg.groundOffTarget = RayGround(M2W(new Vector3(targetM.x, groundY, targetM.z)), out var hitY)
+                leg.groundOffTarget = RayGround(ModelToWorld(new Vector3(targetM.x, groundY, targetM.z)), out var hitY)
                     ? Mathf.Clamp(hitY - groundY, -0.35f, 0.35f) : 0f;
             }
             leg.groundOff = Mathf.SmoothDamp(leg.groundOff, leg.groundOffTarget, ref leg.groundOffVel, 0.06f, float.PositiveInfinity, dt);
@@ -918,7 +918,7 @@ namespace Hivekeeper.Modules
             // below, hitting world geometry only and ignoring triggers.
             if (Physics.Raycast(worldOnGround + up * (1f * frameScale), -up, out var hit, 1.6f * frameScale, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
-                hitYModel = W2M(hit.point).y;
+                hitYModel = WorldToModel(hit.point).y;
                 return true;
             }
             hitYModel = 0f;
