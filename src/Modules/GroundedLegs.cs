@@ -399,17 +399,17 @@ namespace Hivekeeper.Modules
             bool onGround = motorGround || Time.time - lastGroundedTime < 0.1f;
             bool vehicled = hasBody && body.currentVehicle;
             bool riding = hasBody && BeeRide.IsRiding(body);
-            float wT = (groundEnabled && !vehicled && !riding) && onGround ? 1f : 0f;
+            float groundTarget = (groundEnabled && !vehicled && !riding) && onGround ? 1f : 0f;
             if (dt > 0f)
             {
                 // The ground weight rises over 0.1 s and falls over 0.15 s; the ride weight moves
                 // over 0.2 s in either direction.
-                w = Mathf.MoveTowards(w, wT, dt / (wT > w ? 0.1f : 0.15f));
-                rw = Mathf.MoveTowards(rw, riding ? 1f : 0f, dt / 0.2f);
+                groundWeight = Mathf.MoveTowards(groundWeight, groundTarget, dt / (groundTarget > groundWeight ? 0.1f : 0.15f));
+                rideWeight = Mathf.MoveTowards(rideWeight, riding ? 1f : 0f, dt / 0.2f);
                 // Hysteresis: the walk target turns on above 0.6 and off below 0.35, and keeps its
                 // value in between.
-                if (speed > 0.6f) gTarget = 1f; else if (speed < 0.35f) gTarget = 0f;
-                g = Mathf.MoveTowards(g, gTarget, dt / (gTarget > g ? 0.12f : 0.25f));
+                if (speed > 0.6f) walkTarget = 1f; else if (speed < 0.35f) walkTarget = 0f;
+                walkWeight = Mathf.MoveTowards(walkWeight, walkTarget, dt / (walkTarget > walkWeight ? 0.12f : 0.25f));
 
                 // Landing dip from the previous frame's vertical speed. At -15 the dip is -(15 -
                 // 5) * 0.012 = -0.12, the clamp limit; at -10 it is -0.06. The phase restarts only
@@ -421,16 +421,16 @@ namespace Hivekeeper.Modules
 
                 // The phase freezes while the walk weight is zero, so walking resumes where it
                 // stopped.
-                if (g > 0f) phase = Mathf.Repeat(phase + Cadence(speed) * dt, 1f);
+                if (walkWeight > 0f) phase = Mathf.Repeat(phase + Cadence(speed) * dt, 1f);
             }
-            if (vehicled) w = 0f;
-            if (!hasBody) w = groundEnabled ? 1f : 0f;
+            if (vehicled) groundWeight = 0f;
+            if (!hasBody) groundWeight = groundEnabled ? 1f : 0f;
             // At full walk the idle anchors are dropped, so slowing down re-anchors each foot from
             // its current contact.
-            if (g >= 1f) ResetAnchors();
+            if (walkWeight >= 1f) ResetAnchors();
 
             // Clearing haveAnim makes the next active frame re-capture the animated pose.
-            if (!groundEnabled && w <= 0f && rw <= 0f)
+            if (!groundEnabled && groundWeight <= 0f && rideWeight <= 0f)
             {
                 haveAnim = false;
                 return;
@@ -460,7 +460,7 @@ namespace Hivekeeper.Modules
             // mirrored way: dir (0.5, -0.87) gives atan2 150° and steer -30°.
             float steer = Mathf.Abs(steerYaw) <= 90f ? steerYaw : steerYaw - Mathf.Sign(steerYaw) * 180f;
             // Clamped to ±30°, faded in between speeds 0.6 and 3, and scaled by the walk weight.
-            steer = Mathf.Clamp(steer, -30f, 30f) * SmoothStep(0.6f, 3f, speed) * g;
+            steer = Mathf.Clamp(steer, -30f, 30f) * SmoothStep(0.6f, 3f, speed) * walkWeight;
             // Non-zero only when sideways motion outweighs forward motion. Pure leftward motion
             // gives 0.12, placing the left ball at z 0.13 and the right at -0.11.
             float toeSpan = 0.12f * Mathf.Max(0f, Mathf.Abs(dir.x) - Mathf.Abs(dir.z)) * (dir.x < 0f ? 1f : -1f);
@@ -474,7 +474,7 @@ namespace Hivekeeper.Modules
             // Floored at 0.05 so Pow never gets a zero or negative exponent.
             float liftCurve = Mathf.Max(0.05f, Mathf.Lerp(0.75f, Table(gaitLiftCurve, speed), back));
             // Raycasts are skipped once riding nearly fully takes over.
-            bool rayGround = groundEnabled && rw < 0.99f;
+            bool rayGround = groundEnabled && rideWeight < 0.99f;
             foreach (var leg in legs)
             {
                 float sd = leg.side * toeOut;
@@ -518,28 +518,28 @@ namespace Hivekeeper.Modules
                 target.y += leg.groundOff;
                 // A footstep fires only on the first stance frame of each contact, and only when
                 // walking fully and fast on raycast ground.
-                if (rayGround && stance && !leg.wasStance && g > 0.5f && w > 0.9f && speed > 1.5f && footsteps && dt > 0f) footsteps.Footstep(leg.side < 0f ? "FootL" : "FootR", null); // one per contact
+                if (rayGround && stance && !leg.wasStance && walkWeight > 0.5f && groundWeight > 0.9f && speed > 1.5f && footsteps && dt > 0f) footsteps.Footstep(leg.side < 0f ? "FootL" : "FootR", null); // one per contact
                 leg.wasStance = stance;
 
                 var finalFoot = home;
                 float finalYaw = sd, finalPitch = 0f;
                 // The idle placement is computed only while the walk weight is below 1; otherwise
                 // home is used unchanged.
-                if (g < 1f) IdleFoot(leg, home, sd, groundY, dt, hasBody && rayGround, ref finalFoot, ref finalYaw, ref finalPitch);
+                if (walkWeight < 1f) IdleFoot(leg, home, sd, groundY, dt, hasBody && rayGround, ref finalFoot, ref finalYaw, ref finalPitch);
 
                 // The final contact, pitch and yaw blend idle and walking by the walk weight.
-                leg.contact = Vector3.Lerp(finalFoot, target, g);
-                leg.pitch = Mathf.Lerp(finalPitch, pitch, g); leg.toePitch = Mathf.Lerp(finalPitch < 0f ? finalPitch : 0f, toePitch, g);
-                leg.yaw = Mathf.LerpAngle(finalYaw, sd + steer, g);
+                leg.contact = Vector3.Lerp(finalFoot, target, walkWeight);
+                leg.pitch = Mathf.Lerp(finalPitch, pitch, walkWeight); leg.toePitch = Mathf.Lerp(finalPitch < 0f ? finalPitch : 0f, toePitch, walkWeight);
+                leg.yaw = Mathf.LerpAngle(finalYaw, sd + steer, walkWeight);
             }
 
             float droop = Table(gaitHipDrop, speed) + sideHipDrop * (1f - back) * Mathf.Min(1f, speed / 7f);
-            var bPos = new Vector3(baseRestPosM.x - Table(gaitSway, speed) * sBob * g, groundY + standHeight - droop * g + liftSign * Table(gaitBob, speed) * sBob2 * g + 0.006f * Mathf.Sin(Time.time * 2.2f) * (1f - g) + dip, baseRestPosM.z + 0.03f * Mathf.Min(1f, speed / 7f) * dir.z * g);
-            float leanKeepNow = Mathf.Lerp(leanKeep, Table(gaitLean, speed), g * back);
+            var bPos = new Vector3(baseRestPosM.x - Table(gaitSway, speed) * sBob * walkWeight, groundY + standHeight - droop * walkWeight + liftSign * Table(gaitBob, speed) * sBob2 * walkWeight + 0.006f * Mathf.Sin(Time.time * 2.2f) * (1f - walkWeight) + dip, baseRestPosM.z + 0.03f * Mathf.Min(1f, speed / 7f) * dir.z * walkWeight);
+            float leanKeepNow = Mathf.Lerp(leanKeep, Table(gaitLean, speed), walkWeight * back);
             var bRot = Quaternion.SlerpUnclamped(baseRestRotM, animBaseRotM, leanKeepNow);
             var bRotStill = Quaternion.Slerp(baseRestRotM, animBaseRotM, leanKeep);
             float yawPhase = Mathf.Cos(2f * Mathf.PI * (phase - duty * 0.5f - pelvisYawLag * Mathf.Clamp01(1f + dir.z)));
-            var pRot = Quaternion.AngleAxis(-Table(gaitPelvisYaw, speed) * yawPhase * g + steer * 0.5f, Vector3.up) * Quaternion.AngleAxis(-Table(gaitPelvisRoll, speed) * sBob * g, Vector3.forward) * pelvisRestRotM;
+            var pRot = Quaternion.AngleAxis(-Table(gaitPelvisYaw, speed) * yawPhase * walkWeight + steer * 0.5f, Vector3.up) * Quaternion.AngleAxis(-Table(gaitPelvisRoll, speed) * sBob * walkWeight, Vector3.forward) * pelvisRestRotM;
 
             float req = 0f;
             foreach (var leg in legs)
@@ -568,9 +568,9 @@ namespace Hivekeeper.Modules
             var ridePos = new Vector3(baseRestPosM.x, BeeRide.riderBaseY, baseRestPosM.z);
             // Nested blend: animated or airborne to ground by the ground weight, then toward the
             // riding pose by the ride weight.
-            var pos = Vector3.Lerp(Vector3.Lerp(airBase, bPos, w), ridePos, rw);
-            var brot = Quaternion.Slerp(Quaternion.Slerp(animBaseRotM, bRot, w), bRotStill, rw);
-            var prot = Quaternion.Slerp(Quaternion.Slerp(animPelvisRotM, pRot, w), pelvisRestRotM, rw);
+            var pos = Vector3.Lerp(Vector3.Lerp(airBase, bPos, groundWeight), ridePos, rideWeight);
+            var brot = Quaternion.Slerp(Quaternion.Slerp(animBaseRotM, bRot, groundWeight), bRotStill, rideWeight);
+            var prot = Quaternion.Slerp(Quaternion.Slerp(animPelvisRotM, pRot, groundWeight), pelvisRestRotM, rideWeight);
             // Checked before any bone is written, so bad values never reach the transforms.
             if (!Finite(pos) || !Finite(brot) || !Finite(prot) || !StateFinite()) { NonFinite(); return; }
             basis.SetPositionAndRotation(t.TransformPoint(pos), t.rotation * brot);
@@ -591,7 +591,7 @@ namespace Hivekeeper.Modules
                 Solve(leg, hip, AnkleFromContact(leg.contact, leg.yaw, leg.pitch), pole, prot, footRotM, toeRotM, out var thL, out var clL, out var ftL, out var toL);
                 // The ground pose is kept aside before a riding solve overwrites the out values.
                 var thGL = thL; var clGL = clL; var ftGL = ftL; var toGL = toL;
-                if (rw > 0f)
+                if (rideWeight > 0f)
                 {
                     // The riding pose is built from fixed right-side segment directions, mirrored
                     // per leg.
@@ -606,10 +606,10 @@ namespace Hivekeeper.Modules
                 }
                 // Each bone takes the animated pose blended by the ground weight toward the ground
                 // solve, then by the ride weight toward the riding solve.
-                leg.thigh.localRotation = Quaternion.Slerp(Quaternion.Slerp(leg.animThigh, thGL, w), thL, rw);
-                leg.calf.localRotation = Quaternion.Slerp(Quaternion.Slerp(leg.animCalf, clGL, w), clL, rw);
-                leg.foot.localRotation = Quaternion.Slerp(Quaternion.Slerp(leg.animFoot, ftGL, w), ftL, rw);
-                leg.toe.localRotation = Quaternion.Slerp(Quaternion.Slerp(leg.animToe, toGL, w), toL, rw);
+                leg.thigh.localRotation = Quaternion.Slerp(Quaternion.Slerp(leg.animThigh, thGL, groundWeight), thL, rideWeight);
+                leg.calf.localRotation = Quaternion.Slerp(Quaternion.Slerp(leg.animCalf, clGL, groundWeight), clL, rideWeight);
+                leg.foot.localRotation = Quaternion.Slerp(Quaternion.Slerp(leg.animFoot, ftGL, groundWeight), ftL, rideWeight);
+                leg.toe.localRotation = Quaternion.Slerp(Quaternion.Slerp(leg.animToe, toGL, groundWeight), toL, rideWeight);
             }
             // Recorded so the next Tick can tell whether the animator wrote basis.
             lastBaseLocalPos = basis.localPosition;
@@ -617,7 +617,7 @@ namespace Hivekeeper.Modules
 
             // Upper-body weight is full only when walking, grounded and not riding; -liftSign *
             // sBob2 feeds the torso pitch in step with the hip bob.
-            if (upperReady) UpperBody(upperBodyEnabled ? g * w * (1f - rw) : 0f, speed, dir, -liftSign * sBob2, dt, editedBase);
+            if (upperReady) UpperBody(upperBodyEnabled ? walkWeight * groundWeight * (1f - rideWeight) : 0f, speed, dir, -liftSign * sBob2, dt, editedBase);
         }
         void OnEnable() { if (initialized && !counted) { counted = true; activeCount++; } }
         void OnDisable() { if (counted) { counted = false; activeCount--; } }
@@ -862,9 +862,9 @@ namespace Hivekeeper.Modules
         {
             velW = Vector3.zero; hipSmooth = 0f; hipSmoothVel = 0f; dip = 0f; dipVel = 0f; lastVy = 0f; hasFrame = false;
             if (!IsFinite(phase)) phase = 0f;
-            if (!IsFinite(w)) w = 0f;
-            if (!IsFinite(rw)) rw = 0f;
-            if (!IsFinite(g)) g = 0f;
+            if (!IsFinite(groundWeight)) groundWeight = 0f;
+            if (!IsFinite(rideWeight)) rideWeight = 0f;
+            if (!IsFinite(walkWeight)) walkWeight = 0f;
             foreach (var leg in legs) { leg.groundOff = 0f; leg.groundOffVel = 0f; leg.groundOffTarget = 0f; leg.rayTimer = 0f; leg.contact = Vector3.zero; leg.yaw = 0f; leg.pitch = 0f; leg.toePitch = 0f; leg.stepping = false; }
             foreach (var arm in arms) if (!IsFinite(arm.gesture)) arm.gesture = 0f;
             haveAnim = false;
@@ -1032,7 +1032,7 @@ namespace Hivekeeper.Modules
         private bool upperReady, upperWritten;
         private Vector3 framePos, lastFramePos, velW;
         private Quaternion frameRot;
-        private float w, rw = 0f, g, gTarget, phase, dip, dipVel;
+        private float groundWeight, rideWeight = 0f, walkWeight, walkTarget, phase, dip, dipVel;
         private float hipSmooth, hipSmoothVel, lastVy;
         private bool wasGrounded, initialized, hasFrame, counted;
         public bool broken { get; private set; }
