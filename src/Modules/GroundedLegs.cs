@@ -435,14 +435,13 @@ namespace Hivekeeper.Modules
                 haveAnim = false;
                 return;
             }
-            // Forward share of the move direction, 0 for sideways or backward motion; it is named
-            // back as it stands.
-            float back = Mathf.Max(0f, dir.z);
+            // Forward share of the move direction, 0 for sideways or backward motion.
+            float forwardShare = Mathf.Max(0f, dir.z);
             float duty = Table(gaitDuty, speed), cadence = Cadence(speed);
             float stanceLen = Mathf.Lerp(stanceMax, sideStanceMax, Mathf.Min(1f, speed / 7f));
             // Stride is the ground travelled in one stance, capped. At speed 3: 3 * 0.38 / 1.55 =
-            // 0.735; with back = 1 the cap is 0.68, so the stride is 0.68.
-            float stride = Mathf.Min(speed * duty / cadence, Mathf.Lerp(stanceLen, stanceMax, back));
+            // 0.735; with forwardShare = 1 the cap is 0.68, so the stride is 0.68.
+            float stride = Mathf.Min(speed * duty / cadence, Mathf.Lerp(stanceLen, stanceMax, forwardShare));
             // sBob runs once per cycle and sBob2 twice, both centered on mid-stance of the left
             // leg.
             float sBob = Mathf.Cos(2f * Mathf.PI * (phase - duty * 0.5f));
@@ -464,20 +463,20 @@ namespace Hivekeeper.Modules
             // Non-zero only when sideways motion outweighs forward motion. Pure leftward motion
             // gives 0.12, placing the left ball at z 0.13 and the right at -0.11.
             float toeSpan = 0.12f * Mathf.Max(0f, Mathf.Abs(dir.x) - Mathf.Abs(dir.z)) * (dir.x < 0f ? 1f : -1f);
-            float backOff = -Mathf.Lerp(0.05f * Mathf.Min(1f, speed / 7f), Table(gaitFeetBack, speed), back);
+            float backOff = -Mathf.Lerp(0.05f * Mathf.Min(1f, speed / 7f), Table(gaitFeetBack, speed), forwardShare);
             // Clamped below 0.9 so the forward-travel window after the hold never collapses.
-            float swingHold = Mathf.Clamp(Mathf.Lerp(0.10f, Table(gaitSwingHold, speed), back), 0f, 0.9f);
-            float swingKick = swingHold > 0.01f ? Table(gaitSwingBack, speed) * back : 0f;
+            float swingHold = Mathf.Clamp(Mathf.Lerp(0.10f, Table(gaitSwingHold, speed), forwardShare), 0f, 0.9f);
+            float swingKick = swingHold > 0.01f ? Table(gaitSwingBack, speed) * forwardShare : 0f;
             float kickEnd = Mathf.Max(swingHold + 0.05f, swingKickEnd);
             // Kept at least 0.05 past the hold, so the SmoothStep range below always has width.
-            float swingForwardEnd = Mathf.Clamp(Mathf.Lerp(0.95f, swingEndForward, back), swingHold + 0.05f, 0.99f);
+            float swingForwardEnd = Mathf.Clamp(Mathf.Lerp(0.95f, swingEndForward, forwardShare), swingHold + 0.05f, 0.99f);
             // Floored at 0.05 so Pow never gets a zero or negative exponent.
-            float liftCurve = Mathf.Max(0.05f, Mathf.Lerp(0.75f, Table(gaitLiftCurve, speed), back));
+            float liftCurve = Mathf.Max(0.05f, Mathf.Lerp(0.75f, Table(gaitLiftCurve, speed), forwardShare));
             // Raycasts are skipped once riding nearly fully takes over.
             bool rayGround = groundEnabled && rideWeight < 0.99f;
             foreach (var leg in legs)
             {
-                float sd = leg.side * toeOut;
+                float homeYaw = leg.side * toeOut;
                 var home = new Vector3(leg.side * footX, groundY, leg.side < 0f ? footZL : footZR);
                 // The right leg runs half a cycle behind the left.
                 float ph = Mathf.Repeat(phase + (leg.side < 0f ? 0f : 0.5f), 1f);
@@ -503,10 +502,10 @@ namespace Hivekeeper.Modules
                 {
                     // Swing progress from 0 to 1.
                     float raw = (ph - duty) / (1f - duty);
-                    // t3 rises to 1 across the hold as a quarter sine, then falls to 0 by kickEnd,
+                    // kickWeight rises to 1 across the hold as a quarter sine, then falls to 0 by kickEnd,
                     // shaping the backward kick.
-                    float t3 = raw < swingHold ? Mathf.Sin(Mathf.PI * 0.5f * raw / swingHold) : 1f - SmoothStep(swingHold, kickEnd, raw);
-                    target = ballH + dir * (stride * (-0.5f + SmoothStep(swingHold, swingForwardEnd, raw)) - swingKick * t3);
+                    float kickWeight = raw < swingHold ? Mathf.Sin(Mathf.PI * 0.5f * raw / swingHold) : 1f - SmoothStep(swingHold, kickEnd, raw);
+                    target = ballH + dir * (stride * (-0.5f + SmoothStep(swingHold, swingForwardEnd, raw)) - swingKick * kickWeight);
                     // The lift is zero at both ends of the swing and peaks where raw^liftCurve =
                     // 0.5.
                     target.y += Table(gaitLift, speed) * Mathf.Sin(Mathf.PI * Mathf.Pow(raw, liftCurve));
@@ -522,20 +521,20 @@ namespace Hivekeeper.Modules
                 leg.wasStance = stance;
 
                 var finalFoot = home;
-                float finalYaw = sd, finalPitch = 0f;
+                float finalYaw = homeYaw, finalPitch = 0f;
                 // The idle placement is computed only while the walk weight is below 1; otherwise
                 // home is used unchanged.
-                if (walkWeight < 1f) IdleFoot(leg, home, sd, groundY, dt, hasBody && rayGround, ref finalFoot, ref finalYaw, ref finalPitch);
+                if (walkWeight < 1f) IdleFoot(leg, home, homeYaw, groundY, dt, hasBody && rayGround, ref finalFoot, ref finalYaw, ref finalPitch);
 
                 // The final contact, pitch and yaw blend idle and walking by the walk weight.
                 leg.contact = Vector3.Lerp(finalFoot, target, walkWeight);
                 leg.pitch = Mathf.Lerp(finalPitch, pitch, walkWeight); leg.toePitch = Mathf.Lerp(finalPitch < 0f ? finalPitch : 0f, toePitch, walkWeight);
-                leg.yaw = Mathf.LerpAngle(finalYaw, sd + steer, walkWeight);
+                leg.yaw = Mathf.LerpAngle(finalYaw, homeYaw + steer, walkWeight);
             }
 
-            float droop = Table(gaitHipDrop, speed) + sideHipDrop * (1f - back) * Mathf.Min(1f, speed / 7f);
+            float droop = Table(gaitHipDrop, speed) + sideHipDrop * (1f - forwardShare) * Mathf.Min(1f, speed / 7f);
             var bPos = new Vector3(baseRestPosM.x - Table(gaitSway, speed) * sBob * walkWeight, groundY + standHeight - droop * walkWeight + liftSign * Table(gaitBob, speed) * sBob2 * walkWeight + 0.006f * Mathf.Sin(Time.time * 2.2f) * (1f - walkWeight) + dip, baseRestPosM.z + 0.03f * Mathf.Min(1f, speed / 7f) * dir.z * walkWeight);
-            float leanKeepNow = Mathf.Lerp(leanKeep, Table(gaitLean, speed), walkWeight * back);
+            float leanKeepNow = Mathf.Lerp(leanKeep, Table(gaitLean, speed), walkWeight * forwardShare);
             var bRot = Quaternion.SlerpUnclamped(baseRestRotM, animBaseRotM, leanKeepNow);
             var bRotStill = Quaternion.Slerp(baseRestRotM, animBaseRotM, leanKeep);
             float yawPhase = Mathf.Cos(2f * Mathf.PI * (phase - duty * 0.5f - pelvisYawLag * Mathf.Clamp01(1f + dir.z)));
@@ -665,15 +664,15 @@ namespace Hivekeeper.Modules
             // With gestureTorsoKeep at 1 the torso keeps the full weight during gestures.
             float amount = ub * (1f - (1f - gestureTorsoKeep) * Mathf.Max(arms[0].gesture, arms[1].gesture));
             var modelUpR = transform.rotation;
-            var yawQ = Quaternion.AngleAxis(Table(torsoYaw, speed) * gait * fShT * amount, Vector3.up)
+            var torsoRot = Quaternion.AngleAxis(Table(torsoYaw, speed) * gait * fShT * amount, Vector3.up)
                 * Quaternion.AngleAxis(Table(torsoRoll, speed) * gait * fShT * amount, Vector3.forward)
                 * Quaternion.AngleAxis(Table(torsoPitch, speed) * hipLow * amount, Vector3.right);
 
             // The head is a child of the stomach, so it is captured first and then reset to keep
             // only the headFollow share of the torso rotation.
             var headM = Quaternion.Inverse(modelUpR) * head.rotation;
-            stomach.rotation = modelUpR * (yawQ * (Quaternion.Inverse(modelUpR) * stomach.rotation));
-            head.rotation = modelUpR * Quaternion.Slerp(headM, yawQ * headM, headFollow);
+            stomach.rotation = modelUpR * (torsoRot * (Quaternion.Inverse(modelUpR) * stomach.rotation));
+            head.rotation = modelUpR * Quaternion.Slerp(headM, torsoRot * headM, headFollow);
 
             // The chest's world rotation relative to its rest model rotation; arm targets are
             // built in this frame.
