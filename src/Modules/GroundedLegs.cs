@@ -1130,8 +1130,7 @@ namespace Hivekeeper.Modules
             body = cm ? cm.body : null;
             if (body && !body.gameObject.activeInHierarchy) body = null;
             if (body) { bodyBound = true; motor = body.characterMotor; modelBase = body.modelLocator ? body.modelLocator.modelBaseTransform : null; }
-            var handler = GetComponent<FootstepHandler>();
-            footsteps = handler;
+            footsteps = GetComponent<FootstepHandler>();
             // Layer indices are looked up once by name; a missing layer gives -1 and is then
             // ignored.
             if (animator) { layerGesture = animator.GetLayerIndex("Gesture, Additive"); layerGestureLeft = animator.GetLayerIndex("Gesture Left, Additive"); layerGestureRight = animator.GetLayerIndex("Gesture Right, Additive"); layerGestureOverride = animator.GetLayerIndex("Gesture, Override"); layerFullBody = animator.GetLayerIndex("FullBody, Override"); }
