@@ -136,11 +136,11 @@ namespace Hivekeeper.Modules
         /// </summary>
         internal static bool FindHiveSpot(Ray aimRay, GameObject owner, float range, out Vector3 spot)
         {
-            float shrink;
+            float extraDistance;
             // The game's helper adjusts the ray for the owner's camera and reports an extra
             // distance, which is added to the range.
-            aimRay = CameraRigController.ModifyAimRayIfApplicable(aimRay, owner, out shrink);
-            float distance = range + shrink;
+            aimRay = CameraRigController.ModifyAimRayIfApplicable(aimRay, owner, out extraDistance);
+            float distance = range + extraDistance;
 
             RaycastHit hit;
             // A hit is pushed 0.5 out along the surface normal, so the drop starts in front of
@@ -149,8 +149,8 @@ namespace Hivekeeper.Modules
             if (!DropToGround(point, range + 20f, out spot))
                 return false;
 
-            Vector3 owner3 = owner.transform.position;
-            Vector3 away = spot - owner3;
+            Vector3 ownerPos = owner.transform.position;
+            Vector3 away = spot - ownerPos;
             away.y = 0f;
             // A spot within the hive radius plus 1 of the owner, measured horizontally, is moved
             // out.
@@ -164,7 +164,7 @@ namespace Hivekeeper.Modules
                 direction = direction.sqrMagnitude > 0.001f ? direction.normalized : owner.transform.forward;
                 // Starts at the first spot's height and 2 higher, so the ray clears small steps
                 // near the owner.
-                if (!DropToGround(new Vector3(owner3.x, spot.y, owner3.z) + direction * minDistance + Vector3.up * 2f, range + 20f, out spot))
+                if (!DropToGround(new Vector3(ownerPos.x, spot.y, ownerPos.z) + direction * minDistance + Vector3.up * 2f, range + 20f, out spot))
                     return false;
             }
 
