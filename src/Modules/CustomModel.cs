@@ -486,10 +486,10 @@ namespace Hivekeeper.Modules
                     bool above = y > x;
                     // Above the other diagonal, which runs from top-left to bottom-right. Rows
                     // start at the bottom, so large y is the top.
-                    bool right2 = y > (size - 1) - x;
+                    bool aboveOther = y > (size - 1) - x;
                     // Example: (10, 32) is above the first diagonal but not the second, so it is
                     // left. Pixels on a diagonal count as not above it: (20, 20) is bottom.
-                    pixels[y * size + x] = above ? (right2 ? top : left) : (right2 ? right : bottom);
+                    pixels[y * size + x] = above ? (aboveOther ? top : left) : (aboveOther ? right : bottom);
                 }
             }
 
