@@ -568,12 +568,12 @@ namespace Hivekeeper.Modules
             // Nested blend: animated or airborne to ground by the ground weight, then toward the
             // riding pose by the ride weight.
             var pos = Vector3.Lerp(Vector3.Lerp(airBase, bPos, groundWeight), ridePos, rideWeight);
-            var brot = Quaternion.Slerp(Quaternion.Slerp(animBaseRotM, bRot, groundWeight), bRotStill, rideWeight);
-            var prot = Quaternion.Slerp(Quaternion.Slerp(animPelvisRotM, pRot, groundWeight), pelvisRestRotM, rideWeight);
+            var baseRot = Quaternion.Slerp(Quaternion.Slerp(animBaseRotM, bRot, groundWeight), bRotStill, rideWeight);
+            var pelvisRot = Quaternion.Slerp(Quaternion.Slerp(animPelvisRotM, pRot, groundWeight), pelvisRestRotM, rideWeight);
             // Checked before any bone is written, so bad values never reach the transforms.
-            if (!Finite(pos) || !Finite(brot) || !Finite(prot) || !StateFinite()) { NonFinite(); return; }
-            basis.SetPositionAndRotation(t.TransformPoint(pos), t.rotation * brot);
-            pelvis.rotation = t.rotation * prot;
+            if (!Finite(pos) || !Finite(baseRot) || !Finite(pelvisRot) || !StateFinite()) { NonFinite(); return; }
+            basis.SetPositionAndRotation(t.TransformPoint(pos), t.rotation * baseRot);
+            pelvis.rotation = t.rotation * pelvisRot;
 
             foreach (var leg in legs)
             {
@@ -587,7 +587,7 @@ namespace Hivekeeper.Modules
                 var toeRotM = Quaternion.AngleAxis(leg.toePitch, hingeAxis) * yawQ * leg.toeRestM;
                 // The knee pole points along the foot's yaw with a slight outward bias.
                 var pole = (yawF + new Vector3(leg.side * 0.1f, 0f, 0f)).normalized;
-                Solve(leg, hip, AnkleFromContact(leg.contact, leg.yaw, leg.pitch), pole, prot, footRotM, toeRotM, out var thL, out var clL, out var ftL, out var toL);
+                Solve(leg, hip, AnkleFromContact(leg.contact, leg.yaw, leg.pitch), pole, pelvisRot, footRotM, toeRotM, out var thL, out var clL, out var ftL, out var toL);
                 // The ground pose is kept aside before a riding solve overwrites the out values.
                 var thGL = thL; var clGL = clL; var ftGL = ftL; var toGL = toL;
                 if (rideWeight > 0f)
@@ -601,7 +601,7 @@ namespace Hivekeeper.Modules
                     var kneeDir = Vector3.ProjectOnPlane(kneeP - hip, poleR).normalized;
                     var footYawQ = Quaternion.AngleAxis(leg.side * BeeRide.footYaw, Vector3.up);
                     var hingeP = Quaternion.AngleAxis(BeeRide.footPitch, footYawQ * Vector3.right);
-                    Solve(leg, hip, ankleP, kneeDir, prot, hingeP * footYawQ * leg.footRestM, hingeP * footYawQ * leg.toeRestM, out thL, out clL, out ftL, out toL);
+                    Solve(leg, hip, ankleP, kneeDir, pelvisRot, hingeP * footYawQ * leg.footRestM, hingeP * footYawQ * leg.toeRestM, out thL, out clL, out ftL, out toL);
                 }
                 // Each bone takes the animated pose blended by the ground weight toward the ground
                 // solve, then by the ride weight toward the riding solve.
@@ -625,7 +625,7 @@ namespace Hivekeeper.Modules
         /// Gait-driven torso, head and arm swing on top of the animated pose, weighted by speed and direction
         /// and held back on arms that play a gesture.
         /// </summary>
-        private void UpperBody(float ub, float speed, Vector3 dir, float hipLow, float dt, bool animatorWrote)
+        private void UpperBody(float upperWeight, float speed, Vector3 dir, float hipLow, float dt, bool animatorWrote)
         {
             // Summed gesture activity on each side, filled from every gesture layer.
             float gl = 0f, gr = 0f;
@@ -644,7 +644,7 @@ namespace Hivekeeper.Modules
                     arm.gesture = Mathf.MoveTowards(arm.gesture, want, dt / Mathf.Max(0.01f, want > arm.gesture ? gestureFadeOut : gestureFadeIn));
                 }
 
-            if (ub <= 0f)
+            if (upperWeight <= 0f)
             {
                 // Restores the captured pose only when this component wrote last frame and the
                 // animator did not overwrite it.
@@ -659,13 +659,13 @@ namespace Hivekeeper.Modules
 
             float gait = Mathf.Cos(2f * Mathf.PI * (phase - armPhase));
             float zShare = dir.z >= 0f ? dir.z : dir.z * armBackShare;
-            float fSh = zShare + armSideShare * (1f - Mathf.Abs(dir.z));
-            float fShT = (dir.z >= 0f ? dir.z : dir.z * torsoBackShare) + torsoSideShare * (1f - Mathf.Abs(dir.z));
+            float armShare = zShare + armSideShare * (1f - Mathf.Abs(dir.z));
+            float torsoShare = (dir.z >= 0f ? dir.z : dir.z * torsoBackShare) + torsoSideShare * (1f - Mathf.Abs(dir.z));
             // With gestureTorsoKeep at 1 the torso keeps the full weight during gestures.
-            float amount = ub * (1f - (1f - gestureTorsoKeep) * Mathf.Max(arms[0].gesture, arms[1].gesture));
+            float amount = upperWeight * (1f - (1f - gestureTorsoKeep) * Mathf.Max(arms[0].gesture, arms[1].gesture));
             var modelUpR = transform.rotation;
-            var torsoRot = Quaternion.AngleAxis(Table(torsoYaw, speed) * gait * fShT * amount, Vector3.up)
-                * Quaternion.AngleAxis(Table(torsoRoll, speed) * gait * fShT * amount, Vector3.forward)
+            var torsoRot = Quaternion.AngleAxis(Table(torsoYaw, speed) * gait * torsoShare * amount, Vector3.up)
+                * Quaternion.AngleAxis(Table(torsoRoll, speed) * gait * torsoShare * amount, Vector3.forward)
                 * Quaternion.AngleAxis(Table(torsoPitch, speed) * hipLow * amount, Vector3.right);
 
             // The head is a child of the stomach, so it is captured first and then reset to keep
@@ -678,14 +678,14 @@ namespace Hivekeeper.Modules
             // built in this frame.
             var chestYqW = chest.rotation * Quaternion.Inverse(chestRestRotM);
             var chestFwdW = chestYqW * Vector3.forward;
-            float center = Table(armCenter, speed), swingAmp = Table(armSwing, speed) * fSh;
-            float abduct = Table(armAbduct, speed), elbow = Table(elbowFlex, speed), pump = Table(elbowPump, speed) * Mathf.Abs(fSh);
+            float center = Table(armCenter, speed), swingAmp = Table(armSwing, speed) * armShare;
+            float abduct = Table(armAbduct, speed), elbow = Table(elbowFlex, speed), pump = Table(elbowPump, speed) * Mathf.Abs(armShare);
             for (int i = 0; i < 2; i++)
             {
                 var arm = arms[i];
                 // The arm's weight falls as its gesture share rises; at a full gesture the arm is
                 // left as animated.
-                float k = ub * (1f - arm.gesture);
+                float k = upperWeight * (1f - arm.gesture);
                 if (k <= 0f) continue;
                 // The two arms get opposite signs, so they swing against each other.
                 float s = -arm.side * gait;
@@ -704,7 +704,7 @@ namespace Hivekeeper.Modules
                 var perpW = Vector3.Cross(bentW, chestFwdW);
                 if (perpW.sqrMagnitude >= 1e-6f)
                 {
-                    var newForeW = Quaternion.AngleAxis(elbow + pump * 0.5f * (1f + s * Mathf.Sign(fSh)), perpW.normalized) * bentW;
+                    var newForeW = Quaternion.AngleAxis(elbow + pump * 0.5f * (1f + s * Mathf.Sign(armShare)), perpW.normalized) * bentW;
                     var dirForeW = arm.hand.position - arm.lower.position;
                     arm.lower.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(dirForeW, newForeW), k) * arm.lower.rotation;
                 }
