@@ -58,9 +58,9 @@ namespace Hivekeeper.Modules
             var thisPc = NetworkServer.active
                 ? (RoR2Application.isInSinglePlayer ? "single player" : "host") : "client";
             // The body's own inventory, else its master's.
-            var hiveInventory = body.inventory ? body.inventory
+            var inventory = body.inventory ? body.inventory
                 : master ? master.inventory : null;
-            var items = hiveInventory ? hiveInventory.itemAcquisitionOrder.Count : 0;
+            var items = inventory ? inventory.itemAcquisitionOrder.Count : 0;
             var sceneDef = SceneCatalog.mostRecentSceneDef;
             Perf.Info("Hivekeeper spawned on "
                 + (sceneDef ? sceneDef.cachedName : SceneManager.GetActiveScene().name)
